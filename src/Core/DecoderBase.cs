@@ -38,6 +38,7 @@ using libTucson.StreamSettings;
 using libTucson.utils;
 using Dranetia.Phoenix.UI.Tucson.Properties;
 using Dranetia.Phoenix.Interfaces.Streaming;
+using Duration = NodaTime.Duration;
 using Monitor = Dranetia.Phoenix.UI.Tucson.Core.Configuration.Monitor;
 using PipelineType = Dranetia.Phoenix.Interfaces.Devices.PipelineType;
 using Region = Dranetia.Phoenix.UI.Tucson.Transport.Region;

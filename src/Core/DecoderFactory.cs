@@ -17,6 +17,8 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Threading.Tasks;
+using Dranetia.Phoenix.UI.Tucson.Decoders;
+using NodaTime;
 
 namespace Dranetia.Phoenix.UI.Tucson.Core
 {

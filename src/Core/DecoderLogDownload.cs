@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using Dranetia.Phoenix.Common.Logging;
+using Dranetia.Phoenix.UI.Tucson.Decoders;
 using System.Net;
 using System.Threading.Tasks;
 

@@ -1,5 +1,6 @@
 using System.Threading.Tasks;
 using Dranetia.Phoenix.UI.Tucson.Core.Configuration;
+using Dranetia.Phoenix.UI.Tucson.Decoders;
 
 namespace Dranetia.Phoenix.UI.Tucson.Core
 {

@@ -8,6 +8,7 @@ namespace Dranetia.Phoenix.UI.Tucson.Core
     using libTucson.Errors;
     using Dranetia.Phoenix.UI.Tucson.Exceptions;
     using TombstoneInterface = libTucson.TombstoneInterface;
+    using StreamError = libTucson.Errors.StreamError;
 
     /// <summary>
     /// Exports continuous segments of video to local disk.

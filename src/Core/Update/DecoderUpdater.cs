@@ -12,6 +12,7 @@ using Dranetia.Phoenix.Common.Constants;
 using Dranetia.Phoenix.Common.Logging;
 using Dranetia.Phoenix.Common.Messages;
 using Dranetia.Phoenix.UI.Tucson.Exceptions;
+using Dranetia.Phoenix.UI.Tucson.Decoders;
 
 namespace Dranetia.Phoenix.UI.Tucson.Core.Update
 {

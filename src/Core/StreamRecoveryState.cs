@@ -1,0 +1,19 @@
+namespace Dranetia.Phoenix.UI.Tucson.Core
+{
+    /// <summary>
+    /// Where a stream is in recovering from errors.
+    /// </summary>
+    public enum StreamRecoveryState
+    {
+        None,
+        Streaming,
+        /// <summary>An error was seen; the stream may have stopped.</summary>
+        PotentialFailureDetected,
+        /// <summary>A recovery is scheduled or running.</summary>
+        Recovering,
+        /// <summary>The stream was re-added while recovering.</summary>
+        RecoveryAttempted,
+        /// <summary>The stream is being deleted; it is not recovered any more.</summary>
+        Unrecoverable,
+    }
+}

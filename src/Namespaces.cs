@@ -1,0 +1,7 @@
+// Namespaces that first-commit files import (or alias) but that hold none of the module's types.
+namespace Dranetia.Phoenix.UI.Tucson.Core.Processes { }
+namespace Dranetia.Phoenix.UI.Tucson.Core.Constants.Processes { }
+namespace Dranetia.Phoenix.UI.Tucson.Core.Messages.VxDMessages { }
+namespace Dranetia.Phoenix.UI.Tucson.Core.Immersive.IptzExtensions { }
+namespace Dranetia.Phoenix.UI.Tucson.Transport.Messages { }
+namespace Dranetia.Phoenix.UI.Tucson.SourceManagers { }

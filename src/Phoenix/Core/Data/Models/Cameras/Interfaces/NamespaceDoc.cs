@@ -1,0 +1,3 @@
+namespace Dranetia.Phoenix.Core.Data.Models.Cameras.Interfaces
+{
+}

@@ -1,0 +1,3 @@
+namespace Dranetia.Phoenix.Core.ExtensionsData.CameraState
+{
+}

@@ -1,0 +1,3 @@
+namespace Dranetia.Phoenix.DataTypes.NetSDK
+{
+}

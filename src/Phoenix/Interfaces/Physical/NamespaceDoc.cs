@@ -1,0 +1,3 @@
+namespace Dranetia.Phoenix.Interfaces.Physical
+{
+}
