@@ -156,7 +156,7 @@ namespace Dranetia.Phoenix.UI.Tucson.Core
          if (videoToCompare == null || videoToCompare.LayerId == 0) return;
 
          VideoInfo existingVideo = _videoMap.Values.FirstOrDefault(
-                                                      video => video.LayerId == videoToCompare.LayerId);
+                                                      video => video != videoToCompare && video.LayerId == videoToCompare.LayerId);
          // A duplicate is only logged; the new video is still added.
          if (existingVideo != null)
          {

@@ -5,8 +5,10 @@ namespace Dranetia.Phoenix.UI.Tucson.Core
     /// </summary>
     public enum StreamRecoveryState
     {
+        /// <summary>No recovery under way: the stream is new or plays (RecoveryData's reset state).</summary>
         None,
-        Streaming,
+        /// <summary>The same state as None, under the name that readers of a playing stream use.</summary>
+        Streaming = None,
         /// <summary>An error was seen; the stream may have stopped.</summary>
         PotentialFailureDetected,
         /// <summary>A recovery is scheduled or running.</summary>

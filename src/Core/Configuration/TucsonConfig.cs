@@ -4,6 +4,7 @@ using System.Drawing;
 using System.IO;
 using System.Linq;
 using System.Xml.Linq;
+using Dranetia.Phoenix.Common.Logging;
 using Dranetia.Phoenix.UI.Tucson.Decoders;
 
 namespace Dranetia.Phoenix.UI.Tucson.Core.Configuration
@@ -88,6 +89,7 @@ namespace Dranetia.Phoenix.UI.Tucson.Core.Configuration
                 new XElement("OrphanedDecoders", _orphanedDecoders.Select(ToXml)));
             Directory.CreateDirectory(Path.GetDirectoryName(_path));
             new XDocument(root).Save(_path);
+            Log.Info($"Configuration saved to {_path}.");
         }
 
         private static List<MonitorConfig> ReadMonitorConfigs(XElement list)
@@ -118,7 +120,8 @@ namespace Dranetia.Phoenix.UI.Tucson.Core.Configuration
             return new XElement("MonitorConfig",
                 new XAttribute("ConnectionOption", config.ConnectionOption),
                 config.DecoderAddress == null ? null : new XAttribute("Decoder", config.DecoderAddress),
-                monitor == null ? null : new XElement("Monitor",
+                // Monitor 0 stands for none (an orphaned decoder): written as no Monitor element, as it was read.
+                monitor == null || monitor.Id == 0 ? null : new XElement("Monitor",
                     new XAttribute("Id", monitor.Id),
                     new XAttribute("IsPrimary", monitor.IsPrimary),
                     new XAttribute("X", monitor.Bounds.X),

@@ -1,7 +1,6 @@
 using System;
 using System.Threading.Tasks;
 using System.Windows;
-using System.Windows.Media;
 
 namespace Dranetia.Phoenix.UI.Tucson.Core.Immersive
 {
@@ -63,10 +62,5 @@ namespace Dranetia.Phoenix.UI.Tucson.Core.Immersive
         void SubscribeToSizeAndPositionChanges();
 
         void UnsubscribeFromSizeAndPositionChanges();
-
-        /// <summary>
-        /// Shows or hides the line on the panoramic part that marks a linked PTZ camera's view.
-        /// </summary>
-        Task SetShowLinkedPtzIndicator(bool isEnabled, Color? color = null);
     }
 }

@@ -635,7 +635,8 @@ namespace libTucson.Device
             });
         });
 
-        public Status audioDelete(uint streamHandle) => Do(() => _decoder.Audios.Remove(streamHandle) ? OK : Status.NOT_FOUND);
+        /// <summary>Ends an audio stream; a handle the decoder doesn't have gives STATUS_INVALID_VALUE (the module takes it as gone).</summary>
+        public Status audioDelete(uint streamHandle) => Do(() => _decoder.Audios.Remove(streamHandle) ? OK : Status.STATUS_INVALID_VALUE);
 
         /// <summary>
         /// Exports (copies) the input (file URL or path) to the output file: Out when it starts, EndOfStream when done,

@@ -74,8 +74,11 @@ namespace libTucson.Device
             ? (jpeg.RefreshRate.TotalSeconds > 0 ? 1 / jpeg.RefreshRate.TotalSeconds : 0)
             : NominalFrameRate;
 
-        /// <summary>Stream time (ms since the epoch) shown at <paramref name="nowMs"/>.</summary>
-        public long PositionAt(long nowMs) => PlayState.Anchor + (long)((nowMs - PlayState.Timestamp) * PlayState.Speed);
+        /// <summary>
+        /// Stream time (ms since the epoch) shown at <paramref name="nowMs"/>. An anchor before the epoch (the caller's
+        /// "no anchor") plays live: the current time.
+        /// </summary>
+        public long PositionAt(long nowMs) => PlayState.Anchor < 0 ? nowMs : PlayState.Anchor + (long)((nowMs - PlayState.Timestamp) * PlayState.Speed);
 
         /// <summary>Shows the frame at <paramref name="anchor"/>, or the next/previous frame when it is 0; pauses.</summary>
         internal void Step(long anchor, int direction)

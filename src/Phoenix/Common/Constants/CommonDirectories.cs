@@ -14,9 +14,30 @@ namespace Dranetia.Phoenix.Common.Constants
         public static string AppDirectory { get; } = AppDomain.CurrentDomain.BaseDirectory;
 
         /// <summary>
-        /// The product's folder in the machine-wide application data, e.g. C:\ProgramData\Dranetia\Phoenix.
+        /// The product's folder in the machine-wide application data, e.g. C:\ProgramData\Dranetia\Phoenix; when this
+        /// user can't write there (Mono maps it to /usr/share), the same folder in the user's application data.
         /// </summary>
-        public static string CommonAppDataFolder { get; } =
-            Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "Dranetia", "Phoenix");
+        public static string CommonAppDataFolder { get; } = IsWritable(AppDataFolder(Environment.SpecialFolder.CommonApplicationData))
+            ? AppDataFolder(Environment.SpecialFolder.CommonApplicationData)
+            : AppDataFolder(Environment.SpecialFolder.LocalApplicationData);
+
+        private static string AppDataFolder(Environment.SpecialFolder folder) =>
+            Path.Combine(Environment.GetFolderPath(folder), "Dranetia", "Phoenix");
+
+        private static bool IsWritable(string folder)
+        {
+            try
+            {
+                Directory.CreateDirectory(folder);
+                using (File.Create(Path.Combine(folder, Path.GetRandomFileName()), 1, FileOptions.DeleteOnClose))
+                {
+                    return true;
+                }
+            }
+            catch (Exception e) when (e is IOException || e is UnauthorizedAccessException)
+            {
+                return false;
+            }
+        }
     }
 }

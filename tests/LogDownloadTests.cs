@@ -1,0 +1,49 @@
+using System;
+using System.IO;
+using System.IO.Compression;
+using System.Linq;
+using System.Net;
+using System.Threading.Tasks;
+using Dranetia.Phoenix.UI.Tucson.Core;
+using libTucson.Device;
+using Xunit;
+
+namespace Dranetia.Phoenix.UI.Tucson.Tests
+{
+    /// <summary>
+    /// Decoder logs for support: DecoderLogsForSupport fetches each decoder's zipped syslog over FTP (DecoderLogDownload).
+    /// </summary>
+    [Collection(FtpCollection.Name)]
+    public class LogDownloadTests
+    {
+        public LogDownloadTests()
+        {
+            TestEnvironment.Ensure();
+        }
+
+        [Fact]
+        public async Task GetLogsFromDecoders_WritesAddressLogGz_AndDeletesTheDecodersFile()
+        {
+            var destination = Directory.CreateDirectory(Path.Combine(TestEnvironment.DecoderFolder, $"support-{Guid.NewGuid():N}")).FullName;
+            var decoder = StandInDecoder.At(IPAddress.Parse(FtpService.LogAddress));
+            using (var host = new EnhancedDecoderHost())
+            {
+                await host.Add(FtpService.LogAddress);
+                await new DecoderLogsForSupport(host.Config).GetLogsFromDecoders(destination);
+            }
+
+            var file = Assert.Single(Directory.GetFiles(destination));
+            Assert.Equal(FtpService.LogAddress + ".log.gz", Path.GetFileName(file));
+            string log;
+            using (var reader = new StreamReader(new GZipStream(File.OpenRead(file), CompressionMode.Decompress)))
+            {
+                log = reader.ReadToEnd();
+            }
+            lock (decoder)
+            {
+                Assert.Contains(decoder.Syslog.First(l => l.Contains("FTP password changed")), log);
+            }
+            Assert.Empty(Directory.GetFiles(decoder.Folder, "*.gz"));
+        }
+    }
+}
