@@ -6,6 +6,7 @@ using System.Drawing;
 using System.IO;
 using System.Linq;
 using System.Net;
+using System.Threading.Tasks;
 using Monitor = Dranetia.Phoenix.UI.Tucson.Core.Configuration.Monitor;
 using Dranetia.Phoenix.Common.Threading;
 using Dranetia.Phoenix.UI.Tucson.Core;
@@ -78,6 +79,9 @@ namespace Dranetia.Phoenix.UI.Tucson.Tests
             }
             Assert.True(condition(), "Condition not met in time.");
         }
+
+        /// <summary>Waits for a task of the module; fails instead of hanging when it never runs.</summary>
+        public static void Ran(Task task) => Assert.True(task.Wait(5000), "The task did not run in time.");
 
         public void Dispose()
         {

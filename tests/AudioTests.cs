@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
-using System.Threading.Tasks;
 using Dranetia.Phoenix.Interfaces.Streaming;
 using Dranetia.Phoenix.UI.Tucson.Core;
 using Dranetia.Phoenix.UI.Tucson.Core.Models;
@@ -39,13 +38,13 @@ namespace Dranetia.Phoenix.UI.Tucson.Tests
             Audio._knownAudio.Clear();
         }
 
-        [Fact(Timeout = 10000)]
-        public async Task AddDeleteAndDeleteAddReachTheDecoder()
+        [Fact]
+        public void AddDeleteAndDeleteAddReachTheDecoder()
         {
             var live = NewModel("camera-1");
             var hls = NewModel("camera-2", ProtocolType.Hls);
-            await Audio.AudioAdd(live);
-            await Audio.AudioAdd(hls);
+            Ran(Audio.AudioAdd(live));
+            Ran(Audio.AudioAdd(hls));
             Assert.Equal(Playing(live, hls), Audios());
             lock (StandIn)
             {
@@ -55,58 +54,58 @@ namespace Dranetia.Phoenix.UI.Tucson.Tests
             }
 
             var first = live.Handle;
-            await Audio.DeleteAdd(live, null);
+            Ran(Audio.DeleteAdd(live, null));
             Assert.NotEqual(first, live.Handle);
             Assert.Equal(Playing(live, hls), Audios());
 
-            await Audio.AudioDelete(live);
+            Ran(Audio.AudioDelete(live));
             Assert.False(live.IsPlaying);
             Assert.Equal(Playing(hls), Audios());
         }
 
-        [Fact(Timeout = 10000)]
-        public async Task RemoveAllEndsEveryAudioAndForgetsIt()
+        [Fact]
+        public void RemoveAllEndsEveryAudioAndForgetsIt()
         {
-            await Audio.AudioAdd(NewModel("camera-1"));
-            await Audio.AudioAdd(NewModel("camera-2"));
-            await Audio.RemoveAllAudio();
+            Ran(Audio.AudioAdd(NewModel("camera-1")));
+            Ran(Audio.AudioAdd(NewModel("camera-2")));
+            Ran(Audio.RemoveAllAudio());
             Assert.Empty(Audios());
 
-            await Audio.RestoreAudio();
+            Ran(Audio.RestoreAudio());
             Assert.Empty(Audios());
         }
 
-        [Fact(Timeout = 10000)]
-        public async Task RestoreAddsAgainOnlyWhatTheDecoderLost()
+        [Fact]
+        public void RestoreAddsAgainOnlyWhatTheDecoderLost()
         {
             var lost = NewModel("camera-1");
             var kept = NewModel("camera-2");
-            await Audio.AudioAdd(lost);
-            await Audio.AudioAdd(kept);
+            Ran(Audio.AudioAdd(lost));
+            Ran(Audio.AudioAdd(kept));
             var keptHandle = kept.Handle;
             _module.Tombstone.audioDelete(lost.Handle);
 
-            await Audio.RestoreAudio();
+            Ran(Audio.RestoreAudio());
             Assert.Equal(keptHandle, kept.Handle);
             Assert.Equal(Playing(lost, kept), Audios());
         }
 
-        [Fact(Timeout = 10000)]
-        public async Task AudioTheDecoderPlaysForNoOneIsDeleted()
+        [Fact]
+        public void AudioTheDecoderPlaysForNoOneIsDeleted()
         {
             var known = NewModel("camera-1");
-            await Audio.AudioAdd(known);
+            Ran(Audio.AudioAdd(known));
             _module.Tombstone.audioAdd("rtsp://stray/audio", new global::Common.PlayState(0, 0, 1), false);
 
-            await Audio.DeleteUnknownAudio();
+            Ran(Audio.DeleteUnknownAudio());
             Assert.Equal(Playing(known), Audios());
         }
 
-        [Fact(Timeout = 10000)]
-        public async Task NetworkErrorIsRecoveredAfterTheDelay()
+        [Fact]
+        public void NetworkErrorIsRecoveredAfterTheDelay()
         {
             var model = NewModel("camera-1");
-            await Audio.AudioAdd(model);
+            Ran(Audio.AudioAdd(model));
             var old = model.Handle;
             var watch = Stopwatch.StartNew();
 
@@ -117,13 +116,13 @@ namespace Dranetia.Phoenix.UI.Tucson.Tests
             Assert.Equal(Playing(model), Audios());
         }
 
-        [Theory(Timeout = 10000)]
+        [Theory]
         [InlineData(false)]
         [InlineData(true)]
-        public async Task StoppedPlayingErrorIsRecovered(bool decoderDroppedIt)
+        public void StoppedPlayingErrorIsRecovered(bool decoderDroppedIt)
         {
             var model = NewModel("camera-1");
-            await Audio.AudioAdd(model);
+            Ran(Audio.AudioAdd(model));
             var old = model.Handle;
             if (decoderDroppedIt)
             {

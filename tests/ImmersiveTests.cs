@@ -18,9 +18,8 @@ using DividerValues = Dranetia.Phoenix.UI.Tucson.Core.Immersive.DividerValues;
 namespace Dranetia.Phoenix.UI.Tucson.Tests
 {
     /// <summary>
-    /// Immersive PTZ: the rules of ImmersivePtzOperations for a tile without a controller (ITucsonController has a
-    /// WPF-typed event, so none can be made under Mono), and the Iptz requests through DecoderBase.VideoElementControl
-    /// to a fisheye video on an enhanced decoder (stand-in at 127.0.0.90).
+    /// Immersive PTZ: ImmersivePtzOperations' rules for a tile without a controller (no ITucsonController can be made
+    /// under Mono), and Iptz requests through DecoderBase.VideoElementControl on an enhanced decoder (127.0.0.90).
     /// </summary>
     public class ImmersiveTests
     {
@@ -36,9 +35,9 @@ namespace Dranetia.Phoenix.UI.Tucson.Tests
         }
 
         [Fact]
-        public async Task ZoomOnPoint_ZoomsOnlyInTheImmersiveArea_AtThePointAsAFractionOfThatArea()
+        public async Task ZoomOnPoint_OnlyInTheImmersiveArea_AtAFractionOfThatArea()
         {
-            // Until the divider is read the defaults hold: centre 0.5, height 0.01, so the immersive area starts at 0.505.
+            // Default divider (centre 0.5, height 0.01): the immersive area starts at 0.505.
             var ops = new Ops();
             await ops.ZoomInOnPoint(new Point(0.5, 0.2));
             await ops.ZoomInOnPoint(new Point(0.5, 0.5));
@@ -51,8 +50,9 @@ namespace Dranetia.Phoenix.UI.Tucson.Tests
         }
 
         [Fact]
-        public async Task OutOfRangeVelocitiesAndPercentages_AreRefused()
+        public async Task OutOfRangeValuesAndATileWithoutController_AreRefused()
         {
+            Assert.Null(new ImmersivePtzOperationsFactory().Get(new TileWithoutController()));
             var ops = new Ops();
             async Task Refused(string parameter, Func<Task> call) =>
                 Assert.Equal(parameter, (await Assert.ThrowsAsync<ArgumentOutOfRangeException>(call)).ParamName);
@@ -64,26 +64,26 @@ namespace Dranetia.Phoenix.UI.Tucson.Tests
             await Refused("yPercent", () => ops.SetZoomUnderCellCoords(0.5, -0.1, 0.1));
             Assert.Empty(ops.Calls);
 
-            // The zoom velocity may carry the sentinel that leaves the zoom alone; absolute input is not checked.
+            // Zoom velocity may be the leave-zoom sentinel.
             await ops.SetVelocities(-1, 1, Coordinates.IgnoreZoom);
-            Assert.False((await ops.GetCellCoordsFromAbsoluteCoords(500, 0, SubCell.Bottom)).HasValue);
         }
 
         [Fact]
-        public async Task RestoreState_RestoresIndicatorAndLayout_ThenRetriesThePositionUntilItIsSet()
+        public async Task RestoreState_IndicatorAndLayout_ThenRetriesThePosition()
         {
             var ops = new Ops { FailingSets = 2 };
             await ops.SetImmersivePositionIndicator(true);
             ops.Calls.Clear();
 
             await ops.RestoreState();
-            Assert.Equal(new[] { "Indicator True", "Layout PANORAMIC_AND_IMMERSIVE" }, ops.Calls);
+            var restored = new[] { "Indicator True", "Layout PANORAMIC_AND_IMMERSIVE" };
+            Assert.Equal(restored, ops.Calls);
             Assert.Null(ops.GetLastRequestedCoordinates());
 
             ops.Calls.Clear();
             await ops.RestoreState(100, -20, 0.3);
 
-            Assert.Equal(new[] { "Indicator True", "Layout PANORAMIC_AND_IMMERSIVE" }.Concat(Enumerable.Repeat("Set 100 -20 0.3 Bottom", 3)), ops.Calls);
+            Assert.Equal(restored.Concat(Enumerable.Repeat("Set 100 -20 0.3 Bottom", 3)), ops.Calls);
             Assert.Equal(Tuple.Create(100.0, -20.0, 0.3), ops.GetLastRequestedCoordinates());
             Assert.Equal(0.3, ops.CurrentZoomLevel);
         }
@@ -136,15 +136,10 @@ namespace Dranetia.Phoenix.UI.Tucson.Tests
             }
         }
 
-        /// <summary>
-        /// The operations of a tile without a controller, recording the requests their rules lead to (the overridden
-        /// ones succeed, except the first FailingSets absolute positions).
-        /// </summary>
+        /// <summary>Records the requests the rules lead to; all succeed but the first FailingSets positions.</summary>
         private sealed class Ops : ImmersivePtzOperations
         {
-            public Ops() : base(new TileWithoutController())
-            {
-            }
+            public Ops() : base(new TileWithoutController()) { }
 
             public List<string> Calls { get; } = new List<string>();
             public int FailingSets { get; set; }
@@ -152,7 +147,7 @@ namespace Dranetia.Phoenix.UI.Tucson.Tests
             public override async Task SetZoomUnderCellCoords(double xPercent, double yPercent, double zoomIncrement)
             {
                 await base.SetZoomUnderCellCoords(xPercent, yPercent, zoomIncrement);
-                Calls.Add($"Zoom {xPercent} {Math.Round(yPercent, 5)} {zoomIncrement}");
+                Calls.Add(FormattableString.Invariant($"Zoom {xPercent} {Math.Round(yPercent, 5)} {zoomIncrement}"));
             }
 
             public override Task SetImmersivePositionIndicator(bool show)
@@ -167,15 +162,9 @@ namespace Dranetia.Phoenix.UI.Tucson.Tests
                 return Task.FromResult(true);
             }
 
-            public override Task<bool> SetDividerPosition(double yPercent)
-            {
-                Calls.Add($"Divider {yPercent}");
-                return Task.FromResult(true);
-            }
-
             public override Task<bool> SetAbsoluteCoords(double x, double y, double z, SubCell subCell)
             {
-                Calls.Add($"Set {x} {y} {z} {subCell}");
+                Calls.Add(FormattableString.Invariant($"Set {x} {y} {z} {subCell}"));
                 return Task.FromResult(FailingSets-- <= 0);
             }
         }

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Drawing;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Net;
@@ -48,7 +49,7 @@ namespace Dranetia.Phoenix.UI.Tucson.Tests
         public void OnWarning(StreamError warning, VideoInfo info, DecoderBase decoder) => Calls.Enqueue("Warning " + warning);
         public void OnWarningCleared() => Calls.Enqueue("WarningCleared");
         public void OnDegraded(VideoDegradedMessage message) => Calls.Enqueue("Degraded " + message.Quality);
-        public void OnVideoCellChange(double aspectRatio) => Calls.Enqueue($"AspectRatio {aspectRatio:0.00}");
+        public void OnVideoCellChange(double aspectRatio) => Calls.Enqueue("AspectRatio " + aspectRatio.ToString("0.00", CultureInfo.InvariantCulture));
         public void OnRebufferingStarted(Instant time) => Calls.Enqueue("Rebuffering " + time.Ticks / TimeSpan.TicksPerMillisecond);
         public void OnBufferingPercentChange(int percentFull) => Calls.Enqueue("Buffering " + percentFull);
         public void OnLineCountersChanged(List<string> changedCounterIds) => Calls.Enqueue("LineCounters " + string.Join(",", changedCounterIds));

@@ -217,6 +217,8 @@ namespace Dranetia.Phoenix.UI.Tucson.Core
          });
       }
 
+      protected override void LogNumberOfVxdProcesses() => LogLocalDecoderProcessesState();
+
       private void LogLocalDecoderProcessesState()
       {
          // Each process counts as running only when exactly one instance exists; two instances log
