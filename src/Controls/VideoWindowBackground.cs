@@ -17,6 +17,8 @@ namespace Dranetia.Phoenix.UI.Tucson.Controls
         public VideoWindowBackground()
         {
             IsHitTestVisible = false;
+            // LayoutUpdated is raised for any layout pass, whatever element it is subscribed on.
+            LayoutUpdated += (sender, e) => UpdateAreas();
         }
 
         /// <summary>
@@ -31,7 +33,6 @@ namespace Dranetia.Phoenix.UI.Tucson.Controls
             }
 
             _panels.Add(panel);
-            panel.LayoutUpdated += Panel_LayoutUpdated;
             panel.Unloaded += Panel_Unloaded;
             UpdateAreas();
         }
@@ -39,14 +40,8 @@ namespace Dranetia.Phoenix.UI.Tucson.Controls
         private void Panel_Unloaded(object sender, RoutedEventArgs e)
         {
             var panel = (OverlayPanel)sender;
-            panel.LayoutUpdated -= Panel_LayoutUpdated;
             panel.Unloaded -= Panel_Unloaded;
             _panels.Remove(panel);
-            UpdateAreas();
-        }
-
-        private void Panel_LayoutUpdated(object sender, System.EventArgs e)
-        {
             UpdateAreas();
         }
 

@@ -55,15 +55,13 @@ namespace Dranetia.Phoenix.UI.Tucson.Core.DecoderTasks
         }
 
         /// <summary>
-        /// For ISwappable.CanReplace: notes that this task takes the place of a waiting one. The
-        /// queue puts it in the newest waiting task's place that it can replace, which is the one
-        /// noted last. That task never runs its own call: it ends with this task's outcome when
-        /// this task has run, so whoever awaits it is not left waiting.
+        /// For ISwappable: this task took the place of a waiting one, which never runs its own
+        /// call: it ends with this task's outcome when this task has run, so whoever awaits it is
+        /// not left waiting.
         /// </summary>
-        protected bool Replaces(DecoderTask pending)
+        public void Replaced(DecoderTask pending)
         {
             _call.Replaced = pending;
-            return true;
         }
 
         private sealed class Call

@@ -19,7 +19,7 @@ namespace Dranetia.Phoenix.UI.Tucson.Core.DecoderTasks
 
         public bool CanReplace(DecoderTask pending)
         {
-            return pending is VideoModifyTask modify && modify.VideoId == VideoId && Replaces(pending);
+            return pending is VideoModifyTask modify && modify.VideoId == VideoId;
         }
     }
 }

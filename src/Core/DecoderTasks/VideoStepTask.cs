@@ -24,7 +24,7 @@ namespace Dranetia.Phoenix.UI.Tucson.Core.DecoderTasks
 
         public bool CanReplace(DecoderTask pending)
         {
-            return Anchor.Ticks > 0 && pending is VideoStepTask step && step.VideoId == VideoId && Replaces(pending);
+            return Anchor.Ticks > 0 && pending is VideoStepTask step && step.VideoId == VideoId;
         }
     }
 }

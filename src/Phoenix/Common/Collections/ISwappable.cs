@@ -11,5 +11,10 @@ namespace Dranetia.Phoenix.Common.Collections
         /// never taken from the queue.
         /// </summary>
         bool CanReplace(T pending);
+
+        /// <summary>
+        /// Called once this item has taken the pending one's place.
+        /// </summary>
+        void Replaced(T pending);
     }
 }

@@ -49,6 +49,7 @@ namespace Dranetia.Phoenix.Common.Collections
                     return false;
                 }
 
+                swappable.Replaced(pending.Value);
                 pending.Value = item.Value;
                 Interlocked.Increment(ref _swapCounter);
                 return true;

@@ -17,9 +17,13 @@ namespace Dranetia.Phoenix.Common.Constants
         /// The product's folder in the machine-wide application data, e.g. C:\ProgramData\Dranetia\Phoenix; when this
         /// user can't write there (Mono maps it to /usr/share), the same folder in the user's application data.
         /// </summary>
-        public static string CommonAppDataFolder { get; } = IsWritable(AppDataFolder(Environment.SpecialFolder.CommonApplicationData))
-            ? AppDataFolder(Environment.SpecialFolder.CommonApplicationData)
-            : AppDataFolder(Environment.SpecialFolder.LocalApplicationData);
+        public static string CommonAppDataFolder => CommonAppData.Value;
+
+        private static readonly Lazy<string> CommonAppData = new Lazy<string>(() =>
+        {
+            var machineWide = AppDataFolder(Environment.SpecialFolder.CommonApplicationData);
+            return IsWritable(machineWide) ? machineWide : AppDataFolder(Environment.SpecialFolder.LocalApplicationData);
+        });
 
         private static string AppDataFolder(Environment.SpecialFolder folder) =>
             Path.Combine(Environment.GetFolderPath(folder), "Dranetia", "Phoenix");

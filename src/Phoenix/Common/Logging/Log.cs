@@ -11,8 +11,6 @@ namespace Dranetia.Phoenix.Common.Logging
     /// </summary>
     public static class Log
     {
-        private static readonly object WriteLock = new object();
-
         public static void Debug(string message, [CallerFilePath] string callerPath = "",
             [CallerMemberName] string callerMember = "", [CallerLineNumber] int callerLine = 0)
         {
@@ -114,10 +112,8 @@ namespace Dranetia.Phoenix.Common.Logging
                 line += Environment.NewLine + exception;
             }
 
-            lock (WriteLock)
-            {
-                Console.Out.WriteLine(line);
-            }
+            // Console.Out is synchronized: entries from several threads don't mix.
+            Console.Out.WriteLine(line);
         }
     }
 }

@@ -1,4 +1,5 @@
 using System;
+using Dranetia.Phoenix.DataTypes.Extensions;
 using Dranetia.Phoenix.Interfaces.Streaming;
 using NodaTime;
 
@@ -69,7 +70,7 @@ namespace Dranetia.Phoenix.DataTypes.Streaming
         public Instant GetCurrentPlaybackTime(IClock clock)
         {
             var now = clock.Now;
-            if (Anchor == Instant.MinValue)
+            if (this.IsLive())
             {
                 return new Instant(now.Ticks - _liveBuffer.Ticks);
             }
@@ -87,7 +88,7 @@ namespace Dranetia.Phoenix.DataTypes.Streaming
 
         public override string ToString()
         {
-            var anchor = Anchor == Instant.MinValue ? $"Live (buffer {_liveBuffer})" : Anchor.ToString();
+            var anchor = this.IsLive() ? $"Live (buffer {_liveBuffer})" : Anchor.ToString();
             return $"Anchor={anchor}, Speed={Speed}, ResumeSpeed={ResumeSpeed}, Initiated={Initiated}, " +
                    $"RequestTime={RequestTime}, Operation={DecoderOperation}";
         }
