@@ -2,7 +2,7 @@
 # Stand-in for the decoder's FTP service (firmware upload, syslog and snapshot download), run with Debian's
 # python3-pyftpdlib: serves the folder of the stand-in decoder (stubs/libTucson/Device) at the given address, port 21,
 # user "phoenix", and checks the password the stand-in decoder last got through FtpSetPassword (its file ftp_password).
-# Usage (as root, for port 21): /usr/bin/python3 stubs/decoder_ftp.py 127.0.0.2 [port]
+# Usage (as root, for port 21): /usr/bin/python3 stubs/decoder_ftp.py 127.0.0.2
 # The folder is $TUCSON_STANDIN_DIR/<address> (default: <temp folder>/tucson-standin/<address>), as in StandInDecoder.
 import os
 import sys
@@ -37,7 +37,6 @@ class DecoderHandler(FTPHandler):
 
 def main():
     address = sys.argv[1]
-    port = int(sys.argv[2]) if len(sys.argv) > 2 else 21
     base = os.environ.get("TUCSON_STANDIN_DIR") or os.path.join(tempfile.gettempdir(), "tucson-standin")
     folder = os.path.abspath(os.path.join(base, address))
     os.makedirs(folder, exist_ok=True)
@@ -45,7 +44,7 @@ def main():
     authorizer.add_user(USER, "", folder, perm="elradfmwMT")
     DecoderHandler.authorizer = authorizer
     DecoderHandler.banner = "Decoder FTP service ready."
-    server = FTPServer((address, port), DecoderHandler)
+    server = FTPServer((address, 21), DecoderHandler)
     server.serve_forever()
 
 

@@ -69,11 +69,7 @@ namespace libTucson.Common
             }
         }
 
-        public void Error(string message) => Log(LoggerUtil_Level.Level_Error, message);
-
         public void Info(string message) => Log(LoggerUtil_Level.Level_Normal, message);
-
-        public void Debug(string message) => Log(LoggerUtil_Level.Level_Debug, message);
 
         /// <summary>Shifts name.log to name.1.log, name.1.log to name.2.log, ..., dropping what passes MaxFileNumber.</summary>
         private void Roll(string baseName)

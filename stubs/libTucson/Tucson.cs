@@ -25,7 +25,7 @@ namespace libTucson
         /// <exception cref="System.NullReferenceException"><paramref name="endPoint"/> is null.</exception>
         public TombstoneInterface AddTombstone(IPEndPoint endPoint, LoggerUtil logger)
         {
-            var connection = new StandInConnection(StandInDecoder.At(endPoint.Address), this, logger ?? _logger);
+            var connection = new StandInConnection(StandInDecoder.At(endPoint.Address), this);
             (logger ?? _logger)?.Info($"Added decoder {endPoint}");
             lock (_connections)
             {

@@ -24,10 +24,6 @@ namespace libTucson.Device
 
         /// <summary>Divider follows the cell size (PANORAMIC_AND_IMMERSIVE) instead of a set position.</summary>
         public bool IsPositionDynamic { get; private set; } = true;
-        public bool ShowImmersiveArea { get; private set; }
-        public bool ShowLinkedPtzIndicator { get; private set; }
-        /// <summary>ABGR colour of the linked PTZ indicator.</summary>
-        public uint LinkedPtzIndicatorColor { get; private set; }
 
         /// <summary>Centre of the divider as a fraction of the cell height; a dynamic divider leaves a 4:1 panorama.</summary>
         public double PercentToCenterOfDivider
@@ -194,16 +190,9 @@ namespace libTucson.Device
                 return null;
             }
 
-            if (r.ShowImmersiveAreaOnPanoramic != null)
+            // Overlay lines are only drawn on the decoder's display: accepted, nothing kept.
+            if (r.ShowImmersiveAreaOnPanoramic != null || r.ShowLinkedPtzIndicator != null)
             {
-                ShowImmersiveArea = r.ShowImmersiveAreaOnPanoramic.Enabled;
-                return null;
-            }
-
-            if (r.ShowLinkedPtzIndicator != null)
-            {
-                ShowLinkedPtzIndicator = r.ShowLinkedPtzIndicator.Enabled;
-                LinkedPtzIndicatorColor = r.ShowLinkedPtzIndicator.Color;
                 return null;
             }
 

@@ -5,12 +5,10 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Net;
-using System.Runtime.CompilerServices;
 using System.Security.Cryptography;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Windows;
-using libTucson.Common;
 using libTucson.Errors;
 using libTucson.Iptz;
 using libTucson.Responses;
@@ -29,18 +27,16 @@ namespace libTucson.Device
         private static int _lastPort = 49151;
         private readonly StandInDecoder _decoder;
         private readonly Tucson _tucson;
-        private readonly LoggerUtil _log;
         private readonly object _eventSync = new object();
         private Task _events = Task.CompletedTask;
         private TombstoneEventInterface _listener;
         private bool _sessionOpen;
         private bool _ended;
 
-        internal StandInConnection(StandInDecoder decoder, Tucson tucson, LoggerUtil log)
+        internal StandInConnection(StandInDecoder decoder, Tucson tucson)
         {
             _decoder = decoder;
             _tucson = tucson;
-            _log = log;
             Port = Interlocked.Increment(ref _lastPort);
             lock (decoder)
             {
@@ -183,9 +179,7 @@ namespace libTucson.Device
                 v.OverlayShown = shoulddisplay;
                 v.OverlayRightMargin = rightmargin;
                 v.OverlayTextRgb = textrgb;
-                v.OverlayBackgroundRgb = bkgndrgb;
                 v.OverlayOpacity = opacity;
-                v.OverlayTimeFormat = timeformat;
             }));
 
         public Status videoDelete(uint streamHandle) => OnVideo(streamHandle, v =>
@@ -299,25 +293,14 @@ namespace libTucson.Device
 
         public Status configureLatencyMeasurementMode(uint streamHandle, bool enable) => SetVideo(streamHandle, v => v.LatencyMeasurement = enable);
 
-        public Status NotifyPtzStartedOrStopped(uint streamHandle, bool started, long eventTimeInUSecs) => SetVideo(streamHandle, v =>
-        {
-            v.PtzMoving = started;
-            v.PtzEventTimeUSec = eventTimeInUSecs;
-        });
+        public Status NotifyPtzStartedOrStopped(uint streamHandle, bool started, long eventTimeInUSecs) => SetVideo(streamHandle, v => v.PtzMoving = started);
 
         public Status configureOnvifAnalyticsOverlay(uint streamHandle, bool showActiveOverlays, bool showBoundingBoxes, bool showDetectionZones,
             bool showCountingLines, bool showCountingLineCounts) =>
             SetVideo(streamHandle, v => v.OnvifOverlays = new[] { showActiveOverlays, showBoundingBoxes, showDetectionZones, showCountingLines, showCountingLineCounts });
 
-        public Status spinnerShow(uint streamHandle, bool isVisible) => OnVideo(streamHandle, v =>
-        {
-            if (isVisible && _decoder.SpinnerFrames == null)
-            {
-                return Status.INVALID_STATE;
-            }
-            v.SpinnerShown = isVisible;
-            return OK;
-        }, log: false);
+        public Status spinnerShow(uint streamHandle, bool isVisible) =>
+            OnVideo(streamHandle, v => isVisible && _decoder.SpinnerFrames == null ? Status.INVALID_STATE : OK);
 
         /// <summary>
         /// Applies an Iptz request (bytes of libTucson.Iptz.Request) to a fisheye video; the Response comes through
@@ -425,7 +408,7 @@ namespace libTucson.Device
         public Status getSystemTime(ref long msec)
         {
             var now = StandInDecoder.NowMs;
-            var status = Do(() => OK, log: false);
+            var status = Do(() => OK);
             if (status == OK)
             {
                 msec = now;
@@ -465,7 +448,7 @@ namespace libTucson.Device
             _decoder.Log($"Time zone: {tz}");
         }));
 
-        public Status UpdateAuthentication(string authentication) => Set(() => _decoder.Authentication = authentication);
+        public Status UpdateAuthentication(string authentication) => Do(() => OK);
 
         public Status FtpSetPassword(string password) => Do(() => Check(!string.IsNullOrEmpty(password), () => _decoder.SetFtpPassword(password)));
 
@@ -492,26 +475,24 @@ namespace libTucson.Device
         }
 
         /// <summary>
-        /// Installs a firmware file uploaded over FTP; it starts at the next Reboot. The result comes as event code 28
-        /// (OnEvent on success, OnError when the file holds no version).
+        /// Installs a firmware file uploaded over FTP (its path in the decoder's folder); it starts at the next Reboot. The
+        /// result comes as event code 28 (OnEvent on success, OnError when the file's name holds no version).
         /// </summary>
         public Status FileInstall(ref string file)
         {
             var name = file;
-            string found = null;
-            var status = Do(() =>
+            return Do(() =>
             {
-                found = string.IsNullOrEmpty(name) ? null : _decoder.FindFile(name);
-                if (found == null)
+                if (string.IsNullOrEmpty(name) || !File.Exists(_decoder.PathOf(name)))
                 {
                     return Status.NOT_FOUND;
                 }
                 var handle = _decoder.NewHandle();
-                var version = StandInDecoder.ReadFirmwareVersion(found);
+                var version = StandInDecoder.FirmwareVersionOf(name);
                 if (version == null)
                 {
                     _decoder.Log($"Install of {name} failed: no firmware version");
-                    Raise(l => l.OnError($"Install of {name} failed: the file holds no firmware version.", (Error)28, handle));
+                    Raise(l => l.OnError($"Install of {name} failed: its name holds no firmware version.", (Error)28, handle));
                     return OK;
                 }
                 _decoder.PendingVersion = version;
@@ -519,8 +500,6 @@ namespace libTucson.Device
                 Raise(l => l.OnEvent($"Installed firmware {version} from {name}; reboot to start it.", (Event)28, handle));
                 return OK;
             });
-            file = found == null ? file : found.Substring(_decoder.Folder.Length).Replace('\\', '/');
-            return status;
         }
 
         /// <summary>Confirms the firmware started after an install; INVALID_STATE when no installed firmware waits for it.</summary>
@@ -558,8 +537,6 @@ namespace libTucson.Device
         public Status desktopConnect(string ip, ushort port, string password) => Do(() => Check(port != 0 && (ip == null || IPAddress.TryParse(ip, out _)), () =>
         {
             _decoder.DesktopConnected = true;
-            _decoder.DesktopHost = ip;
-            _decoder.DesktopPort = port;
             _decoder.DesktopPassword = password;
         }));
 
@@ -575,7 +552,7 @@ namespace libTucson.Device
             var status = Do(() => Check(width > 0 && height > 0, () =>
             {
                 handle = _decoder.NewHandle();
-                _decoder.Layers.Add(new StandInLayer(handle, new Int32Rect(x, y, width, height)));
+                _decoder.Layers.Add(new StandInLayer(handle));
             }));
             layerHandle = status == OK ? handle : layerHandle;
             return status;
@@ -599,7 +576,7 @@ namespace libTucson.Device
         {
             if (image == null || setWidth <= 0 || setHeight <= 0)
             {
-                return Do(() => Status.INVALID_ARGUMENT, log: false);
+                return Do(() => Status.INVALID_ARGUMENT);
             }
             return OnLayer(layerHandle, l =>
             {
@@ -611,12 +588,7 @@ namespace libTucson.Device
 
         public Status spinnerConfigure(int width, int height, byte[][] animationFrames, float frameRate) =>
             Do(() => Check(width > 0 && height > 0 && frameRate > 0 && animationFrames?.Length > 0 && animationFrames.All(f => f != null), () =>
-            {
-                _decoder.SpinnerWidth = width;
-                _decoder.SpinnerHeight = height;
-                _decoder.SpinnerFrames = animationFrames;
-                _decoder.SpinnerFrameRate = frameRate;
-            }));
+                _decoder.SpinnerFrames = animationFrames));
 
         #endregion
 
@@ -625,7 +597,7 @@ namespace libTucson.Device
         /// <summary>Starts an audio stream; AUDIO_EVENT_STREAM_START follows.</summary>
         public ProcessAddResponse audioAdd(string audioUrl, PlayState playState, bool forceTcp) => Add(!string.IsNullOrEmpty(audioUrl), handle =>
         {
-            _decoder.Audios.Add(handle, new StandInProcess(handle, audioUrl, this) { PlayState = playState, ForceTcp = forceTcp });
+            _decoder.Audios.Add(handle, new StandInProcess(handle, audioUrl) { ForceTcp = forceTcp });
             Later(() =>
             {
                 if (_decoder.Audios.ContainsKey(handle))
@@ -645,7 +617,7 @@ namespace libTucson.Device
         public ProcessAddResponse ExportAdd(string inputFileUrl, string outputFile) =>
             Add(!string.IsNullOrEmpty(inputFileUrl) && !string.IsNullOrEmpty(outputFile), handle =>
             {
-                var export = new StandInProcess(handle, inputFileUrl, this) { Output = outputFile };
+                var export = new StandInProcess(handle, inputFileUrl) { Output = outputFile };
                 _decoder.Exports.Add(handle, export);
                 Later(() => Export(export));
             });
@@ -687,24 +659,15 @@ namespace libTucson.Device
         #endregion
 
         /// <summary>Runs a command on the decoder, under its lock, when this session is connected and the decoder is up.</summary>
-        private Status Do(Func<Status> command, [CallerMemberName] string name = "", bool log = true)
+        private Status Do(Func<Status> command)
         {
             lock (_decoder)
             {
-                if (!IsSessionOpen || !_decoder.IsUp)
-                {
-                    return Status.DISCONNECTED;
-                }
-                var status = command();
-                if (log)
-                {
-                    _log?.Debug($"{_decoder.Address} {name}: {status}");
-                }
-                return status;
+                return !IsSessionOpen || !_decoder.IsUp ? Status.DISCONNECTED : command();
             }
         }
 
-        private Status Set(Action change, [CallerMemberName] string name = "") => Do(() => Check(true, change), name);
+        private Status Set(Action change) => Do(() => Check(true, change));
 
         /// <summary>Applies <paramref name="change"/> when the arguments are <paramref name="valid"/>, else INVALID_ARGUMENT.</summary>
         private static Status Check(bool valid, Action change)
@@ -718,23 +681,23 @@ namespace libTucson.Device
         }
 
         /// <summary>Starts a process (video, audio, export) under a new handle when the arguments are valid.</summary>
-        private ProcessAddResponse Add(bool valid, Action<uint> start, [CallerMemberName] string name = "")
+        private ProcessAddResponse Add(bool valid, Action<uint> start)
         {
             uint handle = 0;
-            var status = Do(() => Check(valid, () => start(handle = _decoder.NewHandle())), name);
+            var status = Do(() => Check(valid, () => start(handle = _decoder.NewHandle())));
             return new ProcessAddResponse(status, status == OK ? handle : default(Functional.Option.Option<uint>));
         }
 
-        private Status OnVideo(uint handle, Func<StandInVideo, Status> command, [CallerMemberName] string name = "", bool log = true) =>
-            Do(() => _decoder.Videos.TryGetValue(handle, out var video) ? command(video) : Status.NOT_FOUND, name, log);
+        private Status OnVideo(uint handle, Func<StandInVideo, Status> command) =>
+            Do(() => _decoder.Videos.TryGetValue(handle, out var video) ? command(video) : Status.NOT_FOUND);
 
-        private Status SetVideo(uint handle, Action<StandInVideo> change, [CallerMemberName] string name = "") => OnVideo(handle, v =>
+        private Status SetVideo(uint handle, Action<StandInVideo> change) => OnVideo(handle, v =>
         {
             change(v);
             return OK;
-        }, name);
+        });
 
-        private Status OnLayer(uint handle, Action<StandInLayer> change, [CallerMemberName] string name = "") => Do(() =>
+        private Status OnLayer(uint handle, Action<StandInLayer> change) => Do(() =>
         {
             var layer = _decoder.Layers.FirstOrDefault(l => l.Handle == handle);
             if (layer == null)
@@ -743,16 +706,16 @@ namespace libTucson.Device
             }
             change(layer);
             return OK;
-        }, name, log: name != nameof(graphicClearSet));
+        });
 
-        private Status OnGroup(Func<StandInVideo, Status> command, [CallerMemberName] string name = "") => Do(() =>
+        private Status OnGroup(Func<StandInVideo, Status> command) => Do(() =>
         {
             var statuses = _decoder.Group.Where(_decoder.Videos.ContainsKey).Select(h => command(_decoder.Videos[h])).ToList();
             return statuses.FirstOrDefault(s => s != OK);
-        }, name);
+        });
 
         /// <summary>A response of a video command: the filled one on success, else one with only the status.</summary>
-        private T Query<T>(uint handle, Func<Status, T> create, Action<StandInVideo, T> fill, [CallerMemberName] string name = "")
+        private T Query<T>(uint handle, Func<Status, T> create, Action<StandInVideo, T> fill)
         {
             var response = default(T);
             var status = OnVideo(handle, v =>
@@ -760,7 +723,7 @@ namespace libTucson.Device
                 response = create(OK);
                 fill(v, response);
                 return OK;
-            }, name);
+            });
             return status == OK ? response : create(status);
         }
 
@@ -815,7 +778,7 @@ namespace libTucson.Device
 
         private void Broadcast(Action<TombstoneEventInterface> raise)
         {
-            foreach (var connection in _decoder.Connections.Where(c => c.IsSessionOpen))
+            foreach (var connection in _decoder.OpenConnections)
             {
                 connection.Raise(raise);
             }

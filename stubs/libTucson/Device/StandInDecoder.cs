@@ -11,7 +11,6 @@ using System.Net;
 using System.Text;
 using System.Text.RegularExpressions;
 using System.Threading.Tasks;
-using libTucson.utils;
 
 namespace libTucson.Device
 {
@@ -21,7 +20,7 @@ namespace libTucson.Device
     /// </summary>
     public sealed class StandInDecoder
     {
-        /// <summary>Firmware version of a decoder that has no version file, unless TUCSON_STANDIN_VERSION gives one.</summary>
+        /// <summary>Firmware version of a decoder that has no version file.</summary>
         public const string DefaultVersion = "4.2.1.100";
         /// <summary>How long a reboot keeps the decoder down.</summary>
         public const int BootMillis = 1000;
@@ -40,8 +39,7 @@ namespace libTucson.Device
             var root = Environment.GetEnvironmentVariable("TUCSON_STANDIN_DIR");
             Folder = Path.Combine(string.IsNullOrEmpty(root) ? Path.Combine(Path.GetTempPath(), "tucson-standin") : root, address.ToString());
             Directory.CreateDirectory(Folder);
-            Version = File.Exists(VersionFile) ? File.ReadAllText(VersionFile).Trim()
-                : Environment.GetEnvironmentVariable("TUCSON_STANDIN_VERSION") ?? DefaultVersion;
+            Version = File.Exists(VersionFile) ? File.ReadAllText(VersionFile).Trim() : DefaultVersion;
             Log($"Booted firmware {Version}");
         }
 
@@ -75,21 +73,16 @@ namespace libTucson.Device
         public List<uint> Group { get; } = new List<uint>();
         public string[] NtpServers { get; internal set; } = new string[3];
         public string TimeZone { get; internal set; } = "UTC";
-        /// <summary>Credentials the decoder sends to cameras.</summary>
-        public string Authentication { get; internal set; }
-        /// <summary>Desktop (VNC) viewer connection: host (null = the connecting station), port and password.</summary>
+        /// <summary>Desktop (VNC) viewer connection and its password.</summary>
         public bool DesktopConnected { get; internal set; }
-        public string DesktopHost { get; internal set; }
-        public ushort DesktopPort { get; internal set; }
         public string DesktopPassword { get; internal set; }
         public byte[][] SpinnerFrames { get; internal set; }
-        public int SpinnerWidth { get; internal set; }
-        public int SpinnerHeight { get; internal set; }
-        public float SpinnerFrameRate { get; internal set; }
         /// <summary>System log lines, oldest first.</summary>
         public List<string> Syslog { get; } = new List<string>();
 
         internal List<StandInConnection> Connections { get; } = new List<StandInConnection>();
+        /// <summary>Connections whose session is open (connected and not ended).</summary>
+        internal IEnumerable<StandInConnection> OpenConnections => Connections.Where(c => c.IsSessionOpen);
         private string VersionFile => Path.Combine(Folder, "version");
         private string PasswordFile => Path.Combine(Folder, "ftp_password");
 
@@ -119,7 +112,6 @@ namespace libTucson.Device
             ClearProcesses();
             NtpServers = new string[3];
             TimeZone = "UTC";
-            Authentication = null;
             DesktopConnected = false;
             SpinnerFrames = null;
             File.Delete(PasswordFile);
@@ -137,7 +129,7 @@ namespace libTucson.Device
             IsUp = false;
             ClearProcesses();
             SpinnerFrames = null;
-            foreach (var connection in Connections.Where(c => c.IsSessionOpen))
+            foreach (var connection in OpenConnections)
             {
                 connection.Raise(l => l.OnDisconnected());
                 connection.RaiseConnectionLost();
@@ -157,7 +149,7 @@ namespace libTucson.Device
 
                     IsUp = true;
                     Log($"Booted firmware {Version}");
-                    foreach (var connection in Connections.Where(c => c.IsSessionOpen))
+                    foreach (var connection in OpenConnections)
                     {
                         connection.RaiseConnected();
                     }
@@ -169,29 +161,12 @@ namespace libTucson.Device
         internal string PathOf(string file) => Path.Combine(Folder, file.Replace('\\', '/').TrimStart('/'));
 
         /// <summary>
-        /// Finds an uploaded firmware file: the path given, else a file of that name anywhere in <see cref="Folder"/>.
+        /// The version in a firmware file's name: the part after the first '_' (e.g. fw_4.3.0.1.tgz); null when that is no version.
         /// </summary>
-        internal string FindFile(string file)
+        internal static string FirmwareVersionOf(string file)
         {
-            var path = PathOf(file);
-            return File.Exists(path) ? path
-                : Directory.EnumerateFiles(Folder, Path.GetFileName(file), SearchOption.AllDirectories).FirstOrDefault();
-        }
-
-        /// <summary>
-        /// The version a firmware file holds: the part of its name after the first '_' (e.g. fw_4.3.0.1.tgz), else the
-        /// first line of its content; null when neither is a version.
-        /// </summary>
-        internal static string ReadFirmwareVersion(string path)
-        {
-            var parts = Path.GetFileNameWithoutExtension(path).Split(new[] { '_' }, StringSplitOptions.RemoveEmptyEntries);
-            if (parts.Length > 1 && VersionPattern.IsMatch(parts[1]))
-            {
-                return parts[1];
-            }
-
-            var firstLine = File.ReadLines(path).FirstOrDefault()?.Trim();
-            return firstLine != null && VersionPattern.IsMatch(firstLine) ? firstLine : null;
+            var parts = Path.GetFileNameWithoutExtension(file).Split(new[] { '_' }, StringSplitOptions.RemoveEmptyEntries);
+            return parts.Length > 1 && VersionPattern.IsMatch(parts[1]) ? parts[1] : null;
         }
 
         /// <summary>Writes the system log, gzip-compressed, into <see cref="Folder"/>; returns the file name.</summary>

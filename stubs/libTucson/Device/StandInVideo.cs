@@ -55,18 +55,14 @@ namespace libTucson.Device
         public bool OverlayShown { get; internal set; }
         public int OverlayRightMargin { get; internal set; }
         public uint OverlayTextRgb { get; internal set; }
-        public uint OverlayBackgroundRgb { get; internal set; }
         public float OverlayOpacity { get; internal set; }
-        public string OverlayTimeFormat { get; internal set; }
         public bool LiveTimestamp { get; internal set; }
         public bool MotionOverlay { get; internal set; }
         public bool DrawingOverlay { get; internal set; }
         public bool LatencyMeasurement { get; internal set; }
         /// <summary>ONVIF analytics overlays: active overlays, bounding boxes, detection zones, counting lines, line counts.</summary>
         public bool[] OnvifOverlays { get; internal set; } = new bool[5];
-        public bool SpinnerShown { get; internal set; }
         public bool PtzMoving { get; internal set; }
-        public long PtzEventTimeUSec { get; internal set; }
         /// <summary>Immersive PTZ state (videoElementCtrl).</summary>
         public ImmersiveState Immersive { get; }
 
@@ -92,18 +88,15 @@ namespace libTucson.Device
     /// <summary>An audio stream or an export the decoder runs.</summary>
     public sealed class StandInProcess
     {
-        internal StandInProcess(uint handle, string url, StandInConnection owner)
+        internal StandInProcess(uint handle, string url)
         {
             Handle = handle;
             Url = url;
-            Owner = owner;
         }
 
         public uint Handle { get; }
         /// <summary>Audio URL, or the export's input.</summary>
         public string Url { get; }
-        internal StandInConnection Owner { get; }
-        public PlayState PlayState { get; internal set; }
         public bool ForceTcp { get; internal set; }
         /// <summary>The export's output file.</summary>
         public string Output { get; internal set; }
@@ -114,14 +107,12 @@ namespace libTucson.Device
     /// <summary>A graphic layer and the images set on it.</summary>
     public sealed class StandInLayer
     {
-        internal StandInLayer(uint handle, Int32Rect rect)
+        internal StandInLayer(uint handle)
         {
             Handle = handle;
-            Rect = rect;
         }
 
         public uint Handle { get; }
-        public Int32Rect Rect { get; }
         public List<KeyValuePair<Int32Rect, byte[]>> Graphics { get; } = new List<KeyValuePair<Int32Rect, byte[]>>();
 
         /// <summary>Removes the images that lie in the cleared area.</summary>
