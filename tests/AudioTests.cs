@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
+using System.Threading.Tasks;
 using Dranetia.Phoenix.Interfaces.Streaming;
 using Dranetia.Phoenix.UI.Tucson.Core;
 using Dranetia.Phoenix.UI.Tucson.Core.Models;
@@ -102,7 +103,7 @@ namespace Dranetia.Phoenix.UI.Tucson.Tests
         }
 
         [Fact]
-        public void NetworkErrorIsRecoveredAfterTheDelay()
+        public async Task NetworkErrorIsRecoveredAfterTheDelay()
         {
             var model = NewModel("camera-1");
             Ran(Audio.AudioAdd(model));
@@ -111,7 +112,7 @@ namespace Dranetia.Phoenix.UI.Tucson.Tests
 
             _module.Events.OnAudioEvent("network down", AudioEvent.AUDIO_EVENT_NETWORK_ERROR, old);
             Assert.False(model.IsPlaying);
-            Eventually(() => model.IsPlaying && model.Handle != old);
+            await VideoRig.Eventually(() => model.IsPlaying && model.Handle != old, 5000);
             Assert.InRange(watch.ElapsedMilliseconds, 1000, 5000);
             Assert.Equal(Playing(model), Audios());
         }
@@ -119,7 +120,7 @@ namespace Dranetia.Phoenix.UI.Tucson.Tests
         [Theory]
         [InlineData(false)]
         [InlineData(true)]
-        public void StoppedPlayingErrorIsRecovered(bool decoderDroppedIt)
+        public async Task StoppedPlayingErrorIsRecovered(bool decoderDroppedIt)
         {
             var model = NewModel("camera-1");
             Ran(Audio.AudioAdd(model));
@@ -130,7 +131,7 @@ namespace Dranetia.Phoenix.UI.Tucson.Tests
             }
 
             _module.Events.OnVxdError("end of stream", VxdError.VXD_ERROR_EOF, old);
-            Eventually(() => model.IsPlaying && model.Handle != old);
+            await VideoRig.Eventually(() => model.IsPlaying && model.Handle != old, 5000);
             Assert.Equal(Playing(model), Audios());
         }
     }

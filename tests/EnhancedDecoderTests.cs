@@ -1,12 +1,8 @@
 using System;
-using System.Collections.Generic;
-using System.Diagnostics;
-using System.Drawing;
 using System.IO;
 using System.Linq;
 using System.Net;
 using System.Threading.Tasks;
-using Dranetia.Phoenix.Common.Extensions;
 using Dranetia.Phoenix.Common.Threading;
 using Dranetia.Phoenix.DataTypes.Streaming;
 using Dranetia.Phoenix.DataTypes.Video;
@@ -14,12 +10,9 @@ using Dranetia.Phoenix.UI.Tucson.Core;
 using Dranetia.Phoenix.UI.Tucson.Core.Configuration;
 using Dranetia.Phoenix.UI.Tucson.Core.Messages;
 using Dranetia.Phoenix.UI.Tucson.Exceptions;
-using Dranetia.Phoenix.UI.Tucson.Transport;
 using GalaSoft.MvvmLight.Messaging;
-using libTucson;
 using libTucson.Device;
 using libTucson.utils;
-using NodaTime;
 using Xunit;
 using Region = Dranetia.Phoenix.UI.Tucson.Transport.Region;
 using Monitor = Dranetia.Phoenix.UI.Tucson.Core.Configuration.Monitor;
@@ -33,16 +26,9 @@ namespace Dranetia.Phoenix.UI.Tucson.Tests
     {
         private TucsonConfig _config;
         private DecoderFactory _factory;
-        private libTucson.Tucson _otherStation;
-
-        public EnhancedDecoderTests()
-        {
-            TestEnvironment.Ensure();
-        }
 
         public void Dispose()
         {
-            _otherStation?.Destruct();
             if (_factory != null)
             {
                 _factory.Dispose();
@@ -56,48 +42,52 @@ namespace Dranetia.Phoenix.UI.Tucson.Tests
         public async Task AddDecoder_ConnectsLocksAndSetsUpTheDecoder()
         {
             var decoder = StandIn(50);
-            var leftover = OtherStation(50);
-            uint layer = 0;
-            leftover.layerAdd(0, 0, 10, 10, ref layer);
-            Start(Enhanced(2, 50));
-            var local = await _factory.AddLocalDecoder();
-            var config = _config.MonitorConfigurations.Single();
-            local.Monitors.Add(config.Monitor);
-
-            await _factory.AddDecoder(config);
-
-            var added = _config.Decoders[2];
-            Assert.Equal(ConnectionState.Connected, config.ConnectionState);
-            Assert.True(added.IsConnected);
-            Assert.True(_factory.IsDecoderConnected(2));
-            Assert.False(local.IsConnectedToMonitor(2));
-            lock (decoder)
+            using (var leftover = new OtherStation(Ip(50)))
             {
-                Assert.Same(added.GetTombstoneInterface(), decoder.LockHolder);
-                Assert.Equal(added.GetFtpPassword(), decoder.FtpPassword);
-                Assert.Equal(decoder.Version, added.FirmwareVersion.ToString());
-                Assert.True(decoder.DesktopConnected);
-                Assert.Equal("vnc", decoder.DesktopPassword);
-                Assert.NotNull(decoder.SpinnerFrames);
-                Assert.Empty(decoder.Layers);
+                uint layer = 0;
+                leftover.Connection.layerAdd(0, 0, 10, 10, ref layer);
+                Start(Enhanced(2, 50));
+                var local = await _factory.AddLocalDecoder();
+                var config = _config.MonitorConfigurations.Single();
+                local.Monitors.Add(config.Monitor);
+
+                await _factory.AddDecoder(config);
+
+                var added = _config.Decoders[2];
+                Assert.Equal(ConnectionState.Connected, config.ConnectionState);
+                Assert.True(added.IsConnected);
+                Assert.True(_factory.IsDecoderConnected(2));
+                Assert.False(local.IsConnectedToMonitor(2));
+                lock (decoder)
+                {
+                    Assert.Same(added.GetTombstoneInterface(), decoder.LockHolder);
+                    Assert.Equal(added.GetFtpPassword(), decoder.FtpPassword);
+                    Assert.Equal(decoder.Version, added.FirmwareVersion.ToString());
+                    Assert.True(decoder.DesktopConnected);
+                    Assert.Equal("vnc", decoder.DesktopPassword);
+                    Assert.NotNull(decoder.SpinnerFrames);
+                    Assert.Empty(decoder.Layers);
+                }
             }
         }
 
         [Fact]
         public async Task AddDecoder_LockedByAnotherStation_FailsAndStopsTheSetup()
         {
-            var other = OtherStation(51);
-            Assert.Equal(Status.SUCCESS, other.Lock());
-            Start(Enhanced(2, 51));
-            var config = _config.MonitorConfigurations.Single();
+            using (var other = new OtherStation(Ip(51)))
+            {
+                Assert.Equal(Status.SUCCESS, other.Connection.Lock());
+                Start(Enhanced(2, 51));
+                var config = _config.MonitorConfigurations.Single();
 
-            var e = await Assert.ThrowsAsync<DecoderConnectionException>(() => _factory.AddDecoder(config));
+                var e = await Assert.ThrowsAsync<DecoderConnectionException>(() => _factory.AddDecoder(config));
 
-            Assert.IsType<DecoderLockException>(e.InnerException);
-            Assert.Equal(ConnectionState.FailedConnection, config.ConnectionState);
-            Assert.Empty(_config.Decoders);
-            Assert.Same(other, StandIn(51).LockHolder);
-            Assert.Null(StandIn(51).FtpPassword);
+                Assert.IsType<DecoderLockException>(e.InnerException);
+                Assert.Equal(ConnectionState.FailedConnection, config.ConnectionState);
+                Assert.Empty(_config.Decoders);
+                Assert.Same(other.Connection, StandIn(51).LockHolder);
+                Assert.Null(StandIn(51).FtpPassword);
+            }
         }
 
         [Fact]
@@ -145,7 +135,7 @@ namespace Dranetia.Phoenix.UI.Tucson.Tests
             Assert.True(_config.Decoders[2].IsConnected);
             Assert.True(decoder.IsUp);
             // The reboot lost the spinner frames; the decoder sends them again.
-            await Eventually(() => decoder.SpinnerFrames != null);
+            await VideoRig.Eventually(() => decoder.SpinnerFrames != null, 5000);
 
             await _factory.RestoreDecoderDefaults(config);
 
@@ -181,7 +171,7 @@ namespace Dranetia.Phoenix.UI.Tucson.Tests
 
             foreach (var decoder in new[] { StandIn(57), StandIn(58) })
             {
-                await Eventually(() => decoder.NtpServers[1] == "ntp2.test" && decoder.TimeZone == TimeZoneInfo.Local.Id);
+                await VideoRig.Eventually(() => decoder.NtpServers[1] == "ntp2.test" && decoder.TimeZone == TimeZoneInfo.Local.Id, 5000);
                 Assert.Equal(new[] { "ntp1.test", "ntp2.test", "" }, decoder.NtpServers);
             }
         }
@@ -192,14 +182,15 @@ namespace Dranetia.Phoenix.UI.Tucson.Tests
             Start(Enhanced(2, 56));
             await _factory.AddDecoder(_config.MonitorConfigurations.Single());
             var decoder = _config.Decoders[2];
-            var receiver = new Receiver();
+            var receiver = new RecordingReceiver();
             await AddVideo(decoder, 1, receiver);
             // The decoder ends the session without telling: the next add is refused.
             StandIn(56).LockHolder.disconnectReq();
 
             await AddVideo(decoder, 2, receiver);
 
-            var message = await receiver.Error.Task.TimeoutAfter(TimeSpan.FromSeconds(5));
+            await VideoRig.Eventually(() => !receiver.Errors.IsEmpty, 5000);
+            var message = receiver.Errors.First();
             Assert.IsType<StreamStartupErrorMessage>(message);
             Assert.Equal(2, message.StreamId);
         }
@@ -227,8 +218,8 @@ namespace Dranetia.Phoenix.UI.Tucson.Tests
             _config = new TucsonConfig(path);
             var subscribers = new VideoEventSubscriberFactory(new TimestampProvider(), new SchedulerFactory());
             _factory = noEnhanced
-                ? new NoEnhancedDecoderFactory(_config, new Screens(), subscribers, new DefaultDispatcher())
-                : new DecoderFactory(_config, new Screens(), subscribers, new DefaultDispatcher());
+                ? new NoEnhancedDecoderFactory(_config, new Screens(3), subscribers, new DefaultDispatcher())
+                : new DecoderFactory(_config, new Screens(3), subscribers, new DefaultDispatcher());
         }
 
         private static string Ip(int n) => "127.0.0." + n;
@@ -237,15 +228,6 @@ namespace Dranetia.Phoenix.UI.Tucson.Tests
             $"<MonitorConfig ConnectionOption=\"Decoder\" Decoder=\"{Ip(n)}\"><Monitor Id=\"{monitor}\" Width=\"1920\" Height=\"1080\" /></MonitorConfig>";
 
         private static StandInDecoder StandIn(int n) => StandInDecoder.At(IPAddress.Parse(Ip(n)));
-
-        /// <summary>A connected session of another station to the decoder.</summary>
-        private TombstoneInterface OtherStation(int n)
-        {
-            _otherStation = _otherStation ?? new libTucson.Tucson(null, null);
-            var connection = _otherStation.AddTombstone(new IPEndPoint(IPAddress.Parse(Ip(n)), 43241), null);
-            connection.connectReq();
-            return connection;
-        }
 
         private static void AssertReleased(params int[] decoders)
         {
@@ -264,39 +246,8 @@ namespace Dranetia.Phoenix.UI.Tucson.Tests
             }
         }
 
-        private static Task AddVideo(DecoderBase decoder, int videoId, Receiver receiver) =>
+        private static Task AddVideo(DecoderBase decoder, int videoId, RecordingReceiver receiver) =>
             decoder.VideoAdd(videoId, "rtsp://camera/" + videoId, null, null, new Region(0, 0, 0.5, 0.5), 7,
                 PlayParameter.CreateLivePlayParameter(TimeSpan.Zero), false, new VideoConfiguration(), receiver, null);
-
-        private static async Task Eventually(Func<bool> condition)
-        {
-            var watch = Stopwatch.StartNew();
-            while (!condition())
-            {
-                Assert.True(watch.Elapsed < TimeSpan.FromSeconds(5), "Timed out waiting for the decoder.");
-                await Task.Delay(20);
-            }
-        }
-
-        private class Screens : IMonitorManager
-        {
-            public IEnumerable<Monitor> Monitors => Enumerable.Range(1, 3)
-                .Select(i => new Monitor { Id = i, IsPrimary = i == 1, Bounds = new Rectangle((i - 1) * 1920, 0, 1920, 1080) });
-        }
-
-        private class Receiver : IReceiveStreamMessages
-        {
-            public TaskCompletionSource<BasicStreamErrorMessage> Error { get; } = new TaskCompletionSource<BasicStreamErrorMessage>();
-            public bool IsValidMessageRecipient(int videoId) => true;
-            public Task OnError(BasicStreamErrorMessage message) => Task.FromResult(Error.TrySetResult(message));
-            public void OnOut() { }
-            public void OnWarning(StreamError warning, VideoInfo info, DecoderBase decoder) { }
-            public void OnWarningCleared() { }
-            public void OnDegraded(VideoDegradedMessage message) { }
-            public void OnVideoCellChange(double aspectRatio) { }
-            public void OnRebufferingStarted(Instant time) { }
-            public void OnBufferingPercentChange(int percentFull) { }
-            public void OnLineCountersChanged(List<string> changedCounterIds) { }
-        }
     }
 }

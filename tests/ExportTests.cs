@@ -3,8 +3,8 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Net;
+using System.Threading.Tasks;
 using Dranetia.Phoenix.UI.Tucson.Core;
-using libTucson;
 using libTucson.Device;
 using libTucson.Errors;
 using libTucson.utils;
@@ -43,7 +43,7 @@ namespace Dranetia.Phoenix.UI.Tucson.Tests
         public void Dispose() => _handles.ForEach(Exporter.Delete);
 
         [Fact]
-        public void ExportRunsToTheEndAndIsDeleted()
+        public async Task ExportRunsToTheEndAndIsDeleted()
         {
             var receiver = new ExportReceiver();
             var output = NewOutput();
@@ -52,7 +52,7 @@ namespace Dranetia.Phoenix.UI.Tucson.Tests
             {
                 var handle = Exporter.Add(_input, output, receiver);
                 Assert.True(HasExport(handle));
-                Eventually(() => receiver.Calls.Length == 2);
+                await VideoRig.Eventually(() => receiver.Calls.Length == 2, 5000);
                 Assert.Equal(new[] { "Out", "EndOfStream" }, receiver.Calls);
                 Assert.Equal("recorded video", File.ReadAllText(output));
 
@@ -67,11 +67,11 @@ namespace Dranetia.Phoenix.UI.Tucson.Tests
         }
 
         [Fact]
-        public void DecoderErrorsReachTheReceiverAsText()
+        public async Task DecoderErrorsReachTheReceiverAsText()
         {
             var receiver = new ExportReceiver();
             var handle = Export(Path.Combine(_folder, "missing.mkv"), receiver);
-            Eventually(() => receiver.Calls.Length == 2);
+            await VideoRig.Eventually(() => receiver.Calls.Length == 2, 5000);
 
             _module.Events.OnVxdStreamError(handle, new StreamError(3, "bad packet"));
             _module.Events.OnVxdError("parsing", VxdError.VXDE_PARSING, handle);
@@ -102,32 +102,35 @@ namespace Dranetia.Phoenix.UI.Tucson.Tests
         [Fact]
         public void DisposeDeletesTheExportsFromTheDecoder()
         {
-            var address = IPAddress.Parse("127.0.0.70");
-            var tucson = new libTucson.Tucson(null, null);
-            var tombstone = tucson.AddTombstone(new IPEndPoint(address, 43241), null);
-            tombstone.connectReq();
-            var exporter = new ExportDecoder(tombstone);
-            var handle = exporter.Add(_input, NewOutput(), new ExportReceiver());
-            exporter.Add(_input, NewOutput(), new ExportReceiver());
-
-            exporter.Dispose();
-            var decoder = StandInDecoder.At(address);
-            lock (decoder)
+            using (var other = new OtherStation("127.0.0.70"))
             {
-                Assert.Empty(decoder.Exports);
+                var exporter = new ExportDecoder(other.Connection);
+                var handle = exporter.Add(_input, NewOutput(), new ExportReceiver());
+                exporter.Add(_input, NewOutput(), new ExportReceiver());
+
+                exporter.Dispose();
+                var decoder = StandInDecoder.At(IPAddress.Parse("127.0.0.70"));
+                lock (decoder)
+                {
+                    Assert.Empty(decoder.Exports);
+                }
+                Assert.False(exporter.OwnsHandle(handle));
+                Assert.Throws<ObjectDisposedException>(() => exporter.Add(_input, NewOutput(), new ExportReceiver()));
             }
-            Assert.False(exporter.OwnsHandle(handle));
-            Assert.Throws<ObjectDisposedException>(() => exporter.Add(_input, NewOutput(), new ExportReceiver()));
-            tucson.Destruct();
         }
 
         [Fact]
-        public void WithoutExportsTheLocalDecoderRefusesThem()
+        public async Task WithoutExportsTheLocalDecoderRefusesThem()
         {
-            using (var module = new AudioLocalModule(exports: false))
+            var rig = await VideoRig.StartAsync();
+            try
             {
-                Assert.IsType<NullExportDecoder>(module.Config.ExportDecoder);
-                Assert.Throws<NotSupportedException>(() => module.Config.ExportDecoder.Add(_input, NewOutput(), new ExportReceiver()));
+                Assert.IsType<NullExportDecoder>(rig.Config.ExportDecoder);
+                Assert.Throws<NotSupportedException>(() => rig.Config.ExportDecoder.Add(_input, NewOutput(), new ExportReceiver()));
+            }
+            finally
+            {
+                await rig.StopAsync();
             }
         }
     }

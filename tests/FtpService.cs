@@ -7,14 +7,7 @@ using System.Net.Sockets;
 using System.Runtime.CompilerServices;
 using System.Text;
 using System.Threading;
-using System.Threading.Tasks;
-using Dranetia.Phoenix.Common.Threading;
-using Dranetia.Phoenix.UI.Tucson.Core;
-using Dranetia.Phoenix.UI.Tucson.Core.Configuration;
-using Dranetia.Phoenix.UI.Tucson.Transport;
 using Xunit;
-using Decoder = Dranetia.Phoenix.UI.Tucson.Decoders.Decoder;
-using Monitor = Dranetia.Phoenix.UI.Tucson.Core.Configuration.Monitor;
 
 namespace Dranetia.Phoenix.UI.Tucson.Tests
 {
@@ -29,7 +22,6 @@ namespace Dranetia.Phoenix.UI.Tucson.Tests
 
         public FtpService()
         {
-            TestEnvironment.Ensure();
             var script = FindScript();
             try
             {
@@ -126,41 +118,6 @@ namespace Dranetia.Phoenix.UI.Tucson.Tests
             {
                 yield return dir;
             }
-        }
-    }
-
-    /// <summary>One enhanced decoder added through the real DecoderFactory as the host does it; removed on Dispose.</summary>
-    public sealed class EnhancedDecoderHost : IDisposable
-    {
-        private MonitorConfig _monitorConfig;
-
-        public EnhancedDecoderHost()
-        {
-            Config = new TucsonConfig(Path.Combine(TestEnvironment.DecoderFolder, $"ftp-{Guid.NewGuid():N}.config"));
-            Factory = new DecoderFactory(Config, new MonitorManager(),
-                new VideoEventSubscriberFactory(new TimestampProvider(), new SchedulerFactory()), new DefaultDispatcher());
-        }
-
-        public TucsonConfig Config { get; }
-
-        public DecoderFactory Factory { get; }
-
-        public async Task<Decoder> Add(string address)
-        {
-            _monitorConfig = new MonitorConfig(new Monitor { Id = 2, Bounds = new System.Drawing.Rectangle(1920, 0, 1920, 1080) },
-                ConnectionOption.Decoder, address);
-            await Factory.AddDecoder(_monitorConfig);
-            return Config.Decoders[2];
-        }
-
-        public void Dispose()
-        {
-            if (_monitorConfig != null)
-            {
-                Factory.RemoveDecoder(_monitorConfig).Wait();
-            }
-
-            Factory.Dispose();
         }
     }
 

@@ -4,13 +4,10 @@ using System.Linq;
 using System.Threading.Tasks;
 using System.Windows;
 using Dranetia.Phoenix.Common.Extensions;
-using Dranetia.Phoenix.Interfaces.Devices;
 using Dranetia.Phoenix.UI.Tucson.Core.Immersive;
-using Dranetia.Phoenix.UI.Tucson.Core.StreamData;
 using Functional.Option;
 using libTucson.Iptz;
 using Xunit;
-using static Dranetia.Phoenix.UI.Tucson.Tests.VideoRig;
 using CellLayout = Dranetia.Phoenix.UI.Tucson.Core.Immersive.CellLayout;
 using Coordinates = Dranetia.Phoenix.UI.Tucson.Core.Immersive.Coordinates;
 using DividerValues = Dranetia.Phoenix.UI.Tucson.Core.Immersive.DividerValues;
@@ -19,7 +16,8 @@ namespace Dranetia.Phoenix.UI.Tucson.Tests
 {
     /// <summary>
     /// Immersive PTZ: ImmersivePtzOperations' rules for a tile without a controller (no ITucsonController can be made
-    /// under Mono), and Iptz requests through DecoderBase.VideoElementControl on an enhanced decoder (127.0.0.90).
+    /// under Mono) and the conversions to and from the Iptz messages. (Iptz requests through
+    /// DecoderBase.VideoElementControl: VideoTests.)
     /// </summary>
     public class ImmersiveTests
     {
@@ -108,32 +106,6 @@ namespace Dranetia.Phoenix.UI.Tucson.Tests
             Assert.Equal((0.25, 0.4, true), (divider.PercentHeightOfDivider, divider.PercentToCenterOfDivider, divider.IsPositionDynamic));
 
             await Assert.ThrowsAsync<ImmersivePtzException>(() => Task.FromResult(default(Option<Coordinates>)).RequireOrFail<Coordinates, ImmersivePtzException>());
-        }
-
-        [Fact]
-        public async Task ElementControl_SetsThenReadsBackTheAbsoluteCoordinatesOfAFisheyeVideo()
-        {
-            var rig = await StartAsync("127.0.0.90");
-            try
-            {
-                await Play(rig.Enhanced, 9, "rtsp://10.0.0.9/fisheye", new RecordingReceiver(), pipeline: PipelineType.Fisheye);
-                var set = Request.CreateBuilder().SetId("set-9").SetSetAbsoluteCoords(libTucson.Iptz.Coordinates.CreateBuilder()
-                    .SetX(270).SetY(-30).SetZ(0.5).SetSubCellID(SubCell.Bottom).Build()).Build();
-                var get = Request.CreateBuilder().SetId("get-9")
-                    .SetGetAbsoluteCoords(GetAbsoluteCoords.CreateBuilder().SetSubCellID(SubCell.Bottom).Build()).Build();
-
-                Assert.True(new TucsonResponse(await rig.Enhanced.VideoElementControl(9, set)).Success);
-                var read = new TucsonResponse(await rig.Enhanced.VideoElementControl(9, get));
-
-                Assert.Equal(("get-9", true), (read.Id, read.Success));
-                Assert.Equal(new Coordinates(270, -30, 0.5, SubCell.Bottom), read.Coords.ToTucsonCoordinates());
-                var onDecoder = OnDecoder(rig.Enhanced, 9).Immersive.CoordinatesOf(CellID.BOTTOM);
-                Assert.Equal((270.0, -30.0, 0.5), (onDecoder.X, onDecoder.Y, onDecoder.Z));
-            }
-            finally
-            {
-                await rig.StopAsync();
-            }
         }
 
         /// <summary>Records the requests the rules lead to; all succeed but the first FailingSets positions.</summary>

@@ -16,20 +16,20 @@ namespace Dranetia.Phoenix.UI.Tucson.Tests
     [Collection(FtpCollection.Name)]
     public class LogDownloadTests
     {
-        public LogDownloadTests()
-        {
-            TestEnvironment.Ensure();
-        }
-
         [Fact]
         public async Task GetLogsFromDecoders_WritesAddressLogGz_AndDeletesTheDecodersFile()
         {
             var destination = Directory.CreateDirectory(Path.Combine(TestEnvironment.DecoderFolder, $"support-{Guid.NewGuid():N}")).FullName;
             var decoder = StandInDecoder.At(IPAddress.Parse(FtpService.LogAddress));
-            using (var host = new EnhancedDecoderHost())
+            // The rig's local decoder is not among Config.Decoders: only the enhanced decoder's log is fetched.
+            var rig = await VideoRig.StartAsync(FtpService.LogAddress);
+            try
             {
-                await host.Add(FtpService.LogAddress);
-                await new DecoderLogsForSupport(host.Config).GetLogsFromDecoders(destination);
+                await new DecoderLogsForSupport(rig.Config).GetLogsFromDecoders(destination);
+            }
+            finally
+            {
+                await rig.StopAsync();
             }
 
             var file = Assert.Single(Directory.GetFiles(destination));

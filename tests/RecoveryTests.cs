@@ -42,7 +42,7 @@ namespace Dranetia.Phoenix.UI.Tucson.Tests
 
                 await decoder.Reboot();
 
-                await Eventually(() => _receiver.Count("Out") == 2 && OnDecoder(decoder, 1)?.MotionOverlay == true && OnDecoder(decoder, 1).Crop != null);
+                await Eventually(() => _receiver.Count("Out") == 2 && OnDecoder(decoder, 1)?.MotionOverlay == true && OnDecoder(decoder, 1).Crop != null, 3000);
                 var video = OnDecoder(decoder, 1);
                 Assert.NotEqual(before, info.Handle);
                 Assert.Equal(("rtsp://10.0.0.1/live", new System.Windows.Rect(0.1, 0.1, 0.5, 0.5)), (video.Url, video.Crop.Value));
@@ -68,12 +68,12 @@ namespace Dranetia.Phoenix.UI.Tucson.Tests
             var paused = await Play(local, 2, "file:///clips/a.mp4", _receiver, Recorded());
             await local.VideoStepFrameForward(2);
             var (playingHandle, pausedHandle) = (playing.Handle, paused.Handle);
-            var otherStation = new libTucson.Tucson(null, null);
-            var other = otherStation.AddTombstone(new IPEndPoint(IPAddress.Loopback, 5000), null);
-            other.connectReq();
-            var unknown = other.videoAdd(new FileStreamSettings("file:///other", 0, new System.Windows.Int32Rect(0, 0, 10, 10),
-                new global::Common.PlayState(0, 0, 1), new PipelineTemplateDefault("default"), false, false, false, false)).NewProcessHandle.Value;
-            otherStation.Destruct();
+            uint unknown;
+            using (var other = new OtherStation("127.0.0.1", 5000))
+            {
+                unknown = other.Connection.videoAdd(new FileStreamSettings("file:///other", 0, new System.Windows.Int32Rect(0, 0, 10, 10),
+                    new global::Common.PlayState(0, 0, 1), new PipelineTemplateDefault("default"), false, false, false, false)).NewProcessHandle.Value;
+            }
             var events = _rig.Events(local);
 
             events.OnDisconnected();
@@ -81,7 +81,7 @@ namespace Dranetia.Phoenix.UI.Tucson.Tests
             Assert.Equal((0, 180), (OnDecoder(local, 1).Rotation, playing.Rotation));
             events.OnConnected(IPAddress.Loopback, 0);
 
-            await Eventually(() => !HasVideo(local, unknown) && !HasVideo(local, pausedHandle) && HasVideo(local, paused.Handle) && _receiver.Count("Out") == 3);
+            await Eventually(() => !HasVideo(local, unknown) && !HasVideo(local, pausedHandle) && HasVideo(local, paused.Handle) && _receiver.Count("Out") == 3, 3000);
             Assert.Equal(playingHandle, playing.Handle);
             Assert.True(HasVideo(local, playingHandle));
             Assert.Equal(0, OnDecoder(local, 2).PlayState.Speed);
@@ -106,7 +106,7 @@ namespace Dranetia.Phoenix.UI.Tucson.Tests
 
             await _rig.Local.VideoStop(1);
             await _rig.Local.VideoPlay(1, Live());
-            await Eventually(() => info.RecoveryData.StreamRecoveryState == StreamRecoveryState.Streaming);
+            await Eventually(() => info.RecoveryData.StreamRecoveryState == StreamRecoveryState.Streaming, 3000);
             Assert.True(handler.AttemptRecovery());
             scheduler.AdvanceBy(TimeSpan.FromMilliseconds(500));
             Assert.Equal(StreamRecoveryState.PotentialFailureDetected, info.RecoveryData.StreamRecoveryState);
@@ -122,7 +122,7 @@ namespace Dranetia.Phoenix.UI.Tucson.Tests
         {
             var info = await Play(_rig.Local, 1, "rtsp://10.0.0.1/live", _receiver);
             _rig.Events(_rig.Local).OnVideoEvent("down", VideoEvent.NETWORK_DOWN, info.Handle);
-            await Eventually(() => _receiver.Errors.Count == 1);
+            await Eventually(() => _receiver.Errors.Count == 1, 3000);
             var scheduler = new HistoricalScheduler();
             var reporter = new DelayedErrorReporter(TimeSpan.FromSeconds(5), scheduler);
             var message = new BasicStreamErrorMessage(info, StreamError.StreamError);
@@ -133,7 +133,7 @@ namespace Dranetia.Phoenix.UI.Tucson.Tests
             {
                 await _rig.Local.VideoStop(1);
                 await _rig.Local.VideoPlay(1, Live());
-                await Eventually(() => info.IsPlaying);
+                await Eventually(() => info.IsPlaying, 3000);
             }
 
             scheduler.AdvanceBy(TimeSpan.FromMilliseconds(4999));

@@ -30,11 +30,6 @@ namespace Dranetia.Phoenix.UI.Tucson.Tests
         private TombstoneServer _server;
         private bool _stopped;
 
-        public StartTests()
-        {
-            TestEnvironment.Ensure();
-        }
-
         private static StandInDecoder At(string ip) => StandInDecoder.At(IPAddress.Parse(ip));
 
         /// <summary>Writes the configuration file, loads it, deletes the file (so only a save brings it back) and builds the host's classes.</summary>

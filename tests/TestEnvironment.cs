@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Runtime.CompilerServices;
 using Xunit;
 
 // The decoders are shared state (one stand-in decoder per address, the local decoder at 127.0.0.1,
@@ -16,15 +17,21 @@ namespace Dranetia.Phoenix.UI.Tucson.Tests
     {
         public static readonly string DecoderFolder = Path.Combine(Path.GetTempPath(), "tucson-tests-" + Guid.NewGuid().ToString("N"));
 
-        static TestEnvironment()
+        /// <summary>Runs when the test assembly loads, before any test makes a decoder.</summary>
+        [ModuleInitializer]
+        internal static void Initialize()
         {
             Directory.CreateDirectory(DecoderFolder);
             Environment.SetEnvironmentVariable("TUCSON_STANDIN_DIR", DecoderFolder);
         }
+    }
+}
 
-        /// <summary>Call before the first decoder of a test is made.</summary>
-        public static void Ensure()
-        {
-        }
+namespace System.Runtime.CompilerServices
+{
+    /// <summary>Marks a method the runtime calls when the module loads (declared here: net48 lacks it; C# 9 uses it).</summary>
+    [AttributeUsage(AttributeTargets.Method, Inherited = false)]
+    internal sealed class ModuleInitializerAttribute : Attribute
+    {
     }
 }

@@ -23,11 +23,6 @@ namespace Dranetia.Phoenix.UI.Tucson.Tests
         private static readonly string FirmwareFolder = Path.Combine(CommonDirectories.AppDirectory, "TombstoneFirmware");
         private int _updatesStarted;
 
-        public UpdateTests()
-        {
-            TestEnvironment.Ensure();
-        }
-
         [Theory]
         [InlineData("4.2.1.99", "4.2.1.100")] // four-part versions by number
         [InlineData("9.9.9.9", "1.0.0-1")] // four-part before SemVer
@@ -57,10 +52,8 @@ namespace Dranetia.Phoenix.UI.Tucson.Tests
             // CR LF and every byte value: the upload uses ASCII mode and must keep the bytes.
             var content = new byte[] { 13, 10 }.Concat(Enumerable.Range(0, 256).Select(i => (byte)i)).ToArray();
 
-            await WithFirmware(new[] { "fw_4.3.0.1.tgz" }, content, async host =>
+            await WithFirmware(FtpService.UpdateAddress, new[] { "fw_4.3.0.1.tgz" }, content, added =>
             {
-                var added = await host.Add(FtpService.UpdateAddress);
-
                 Assert.Equal(1, _updatesStarted);
                 Assert.Equal(new TombstoneVersion("4.3.0.1"), added.FirmwareVersion);
                 Assert.True(added.IsConnected);
@@ -88,10 +81,8 @@ namespace Dranetia.Phoenix.UI.Tucson.Tests
             var version = decoder.Version;
 
             // No FTP service runs for these addresses: an upload attempt fails the add.
-            await WithFirmware(new[] { file, $"fw_{version}.tgz" }, new byte[] { 1 }, async host =>
+            await WithFirmware(address, new[] { file, $"fw_{version}.tgz" }, new byte[] { 1 }, added =>
             {
-                var added = await host.Add(address);
-
                 Assert.Equal(0, _updatesStarted);
                 Assert.Equal(new TombstoneVersion(version), added.FirmwareVersion);
                 lock (decoder)
@@ -102,17 +93,25 @@ namespace Dranetia.Phoenix.UI.Tucson.Tests
             });
         }
 
-        /// <summary>Runs the test with the firmware files in the application's TombstoneFirmware folder, counting SystemUpdatesStartedMessages.</summary>
-        private async Task WithFirmware(string[] files, byte[] content, Func<EnhancedDecoderHost, Task> test)
+        /// <summary>
+        /// Adds the enhanced decoder at <paramref name="address"/> with the firmware files in the application's
+        /// TombstoneFirmware folder, counting SystemUpdatesStartedMessages, and runs the test on it.
+        /// </summary>
+        private async Task WithFirmware(string address, string[] files, byte[] content, Action<Decoders.Decoder> test)
         {
             var paths = files.Select(f => Path.Combine(FirmwareFolder, f)).ToList();
             paths.ForEach(p => File.WriteAllBytes(p, content));
             Messenger.Default.Register<SystemUpdatesStartedMessage>(this, m => Interlocked.Increment(ref _updatesStarted));
             try
             {
-                using (var host = new EnhancedDecoderHost())
+                var rig = await VideoRig.StartAsync(address);
+                try
                 {
-                    await test(host);
+                    test(rig.Enhanced);
+                }
+                finally
+                {
+                    await rig.StopAsync();
                 }
             }
             finally

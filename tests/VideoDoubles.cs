@@ -9,7 +9,6 @@ using System.Net;
 using System.Runtime.Remoting.Messaging;
 using System.Runtime.Remoting.Proxies;
 using System.Threading.Tasks;
-using Dranetia.Phoenix.Common.Constants;
 using Dranetia.Phoenix.Common.Threading;
 using Dranetia.Phoenix.DataTypes.Streaming;
 using Dranetia.Phoenix.DataTypes.Video;
@@ -98,17 +97,43 @@ namespace Dranetia.Phoenix.UI.Tucson.Tests
         public ITucsonController TucsonController => null;
     }
 
+    /// <summary>The workstation's screens side by side, the first one primary.</summary>
+    public sealed class Screens : IMonitorManager
+    {
+        private readonly int _count;
+
+        public Screens(int count = 1)
+        {
+            _count = count;
+        }
+
+        public IEnumerable<Monitor> Monitors => Enumerable.Range(1, _count)
+            .Select(i => new Monitor { Id = i, IsPrimary = i == 1, Bounds = new Rectangle((i - 1) * 1920, 0, 1920, 1080) });
+    }
+
+    /// <summary>Another station's connection to a decoder, through its own libTucson API; ended on Dispose.</summary>
+    public sealed class OtherStation : IDisposable
+    {
+        private readonly libTucson.Tucson _api = new libTucson.Tucson(null, null);
+
+        public OtherStation(string address, int port = 43241)
+        {
+            Connection = _api.AddTombstone(new IPEndPoint(IPAddress.Parse(address), port), null);
+            Connection.connectReq();
+        }
+
+        public TombstoneInterface Connection { get; }
+
+        public void Dispose() => _api.Destruct();
+    }
+
     /// <summary>
-    /// The module as its host wires it: a DecoderFactory with a real VideoEventSubscriberFactory (or the fake one), the
-    /// local decoder (127.0.0.1) and optionally an enhanced decoder, against the stand-in decoders.
+    /// The module as its host wires it: a DecoderFactory (or NoEnhancedDecoderFactory) with a real
+    /// VideoEventSubscriberFactory (or the fake one), the local decoder (127.0.0.1) and optionally an enhanced decoder,
+    /// against the stand-in decoders.
     /// </summary>
     public sealed class VideoRig
     {
-        private class Screens : IMonitorManager
-        {
-            public IEnumerable<Monitor> Monitors => new[] { new Monitor { Id = 1, IsPrimary = true, Bounds = new Rectangle(0, 0, 1920, 1080) } };
-        }
-
         private MonitorConfig _enhancedConfig;
 
         public TucsonConfig Config { get; private set; }
@@ -118,14 +143,13 @@ namespace Dranetia.Phoenix.UI.Tucson.Tests
         public DecoderBase Local { get; private set; }
         public Decoders.Decoder Enhanced { get; private set; }
 
-        public static async Task<VideoRig> StartAsync(string enhancedAddress = null, bool fakeSubscribers = false)
+        public static async Task<VideoRig> StartAsync(string enhancedAddress = null, bool fakeSubscribers = false, bool noEnhanced = false)
         {
-            TestEnvironment.Ensure();
-            Directory.CreateDirectory(Path.Combine(CommonDirectories.AppDirectory, "TombstoneFirmware"));
             var rig = new VideoRig { Config = new TucsonConfig(Path.Combine(TestEnvironment.DecoderFolder, Guid.NewGuid() + ".config")) };
             rig.Subscribers = fakeSubscribers ? new FakeVideoEventSubscriberFactory(rig.Timestamps, new SchedulerFactory())
                 : new VideoEventSubscriberFactory(rig.Timestamps, new SchedulerFactory());
-            rig.Factory = new DecoderFactory(rig.Config, new Screens(), rig.Subscribers, new DefaultDispatcher());
+            rig.Factory = noEnhanced ? new NoEnhancedDecoderFactory(rig.Config, new Screens(), rig.Subscribers, new DefaultDispatcher())
+                : new DecoderFactory(rig.Config, new Screens(), rig.Subscribers, new DefaultDispatcher());
             rig.Local = await rig.Factory.AddLocalDecoder();
             if (enhancedAddress != null)
             {
@@ -138,7 +162,10 @@ namespace Dranetia.Phoenix.UI.Tucson.Tests
             return rig;
         }
 
-        /// <summary>Removes this rig's videos and decoders (the local decoder is shared) and the factory's registrations.</summary>
+        /// <summary>
+        /// Removes this rig's videos, audio, exports and decoders (the local decoder is shared) and the factory's
+        /// registrations.
+        /// </summary>
         public async Task StopAsync()
         {
             await Local.RemoveAllVideoAndGraphics();
@@ -148,6 +175,9 @@ namespace Dranetia.Phoenix.UI.Tucson.Tests
                 await Factory.RemoveDecoder(_enhancedConfig);
             }
 
+            // Factory.Dispose starts these without waiting and then ends the connection.
+            await Task.WhenAny(Config.AudioDecoder.RemoveAllAudio(), Task.Delay(5000));
+            Config.ExportDecoder.Dispose();
             Factory.Dispose();
             Messenger.Default.Unregister(Factory);
             Timestamps.Dispose();
@@ -194,12 +224,12 @@ namespace Dranetia.Phoenix.UI.Tucson.Tests
             var outs = receiver.Count("Out");
             await decoder.VideoAdd(id, uri, stepDown, null, region ?? new Region(0, 0, 640, 360), layer, play ?? Live(), downgraded,
                 new VideoConfiguration { PipelineType = pipeline, ProtocolType = Interfaces.Streaming.ProtocolType.Hls }, receiver, receiver);
-            await Eventually(() => decoder.GetVideoInfo(id)?.IsPlaying == true && receiver.Count("Out") > outs);
+            await Eventually(() => decoder.GetVideoInfo(id)?.IsPlaying == true && receiver.Count("Out") > outs, 3000);
             return decoder.GetVideoInfo(id);
         }
 
         /// <summary>Waits until <paramref name="condition"/> holds (events come from other threads).</summary>
-        public static async Task Eventually(Func<bool> condition, int timeoutMs = 3000)
+        public static async Task Eventually(Func<bool> condition, int timeoutMs)
         {
             var end = DateTime.UtcNow.AddMilliseconds(timeoutMs);
             while (!condition() && DateTime.UtcNow < end)

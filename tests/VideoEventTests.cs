@@ -41,7 +41,7 @@ namespace Dranetia.Phoenix.UI.Tucson.Tests
 
             _rig.Events(_rig.Local).OnVideoEvent("msg", videoEvent, info.Handle);
 
-            await Eventually(() => _receiver.Calls.Last() == expected && _receiver.Calls.Count == 2);
+            await Eventually(() => _receiver.Calls.Last() == expected && _receiver.Calls.Count == 2, 3000);
             Assert.Equal(stillPlaying, info.IsPlaying);
             Assert.Equal(videoEvent == VideoEvent.W_QUALITY_SECONDARY, info.IsSelfDowngraded);
         }
@@ -57,7 +57,7 @@ namespace Dranetia.Phoenix.UI.Tucson.Tests
             events.OnVxdHttpError(info.Handle, new HttpError(401, "Unauthorized"));
             events.OnVxdStreamError(info.Handle, new libTucson.Errors.StreamError(7, "no sync"));
 
-            await Eventually(() => _receiver.Errors.Count == 4);
+            await Eventually(() => _receiver.Errors.Count == 4, 3000);
             var errors = _receiver.Errors.ToArray();
             Assert.All(errors, e => Assert.Equal((StreamError.StreamError, 1, true), (e.StreamError, e.StreamId, e.IsRecoverable)));
             Assert.Equal(404, ((RtspErrorMessage)errors[1]).Error.StatusCode);

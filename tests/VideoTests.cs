@@ -7,6 +7,8 @@ using Dranetia.Phoenix.DataTypes.Streaming;
 using Dranetia.Phoenix.DataTypes.Video;
 using Dranetia.Phoenix.Interfaces.Devices;
 using Dranetia.Phoenix.UI.Tucson.Core;
+using Dranetia.Phoenix.UI.Tucson.Core.Immersive;
+using Dranetia.Phoenix.UI.Tucson.Core.StreamData;
 using Dranetia.Phoenix.UI.Tucson.Properties;
 using libTucson.Device;
 using libTucson.Iptz;
@@ -14,6 +16,7 @@ using libTucson.StreamSettings;
 using libTucson.utils;
 using NodaTime;
 using Xunit;
+using Coordinates = Dranetia.Phoenix.UI.Tucson.Core.Immersive.Coordinates;
 using Region = Dranetia.Phoenix.UI.Tucson.Transport.Region;
 using static Dranetia.Phoenix.UI.Tucson.Tests.VideoRig;
 
@@ -51,7 +54,7 @@ namespace Dranetia.Phoenix.UI.Tucson.Tests
             Assert.IsType<PipelineTemplateEvo>(file.Settings.PipelineTemplate);
             Assert.Equal(new System.Windows.Int32Rect(10, 20, 300, 200), file.Region);
             Assert.Equal(local.GetVideoInfo(3).RecoveryPlayParameter.Anchor.ToMillisSinceEpoch(), file.PlayState.Anchor);
-            await Eventually(() => _receiver.Count("Out") == 3);
+            await Eventually(() => _receiver.Count("Out") == 3, 3000);
         }
 
         [Fact]
@@ -70,7 +73,7 @@ namespace Dranetia.Phoenix.UI.Tucson.Tests
                 Assert.Contains(standIn.Layers, l => l.Handle == video.LayerHandle);
             }
 
-            await Eventually(() => video.OverlayShown);
+            await Eventually(() => video.OverlayShown, 3000);
             Assert.Equal((34, 0x97CB59u, 0f), (video.OverlayRightMargin, video.OverlayTextRgb, video.OverlayOpacity));
             Assert.True(info.IsPlaying);
         }
@@ -116,7 +119,7 @@ namespace Dranetia.Phoenix.UI.Tucson.Tests
             await local.VideoStop(1);
             Assert.True(video.LowLatency && video.IsStopped);
             await local.VideoPlay(1, Recorded());
-            await Eventually(() => _receiver.Count("Out") == 2);
+            await Eventually(() => _receiver.Count("Out") == 2, 3000);
         }
 
         [Fact]
@@ -146,7 +149,7 @@ namespace Dranetia.Phoenix.UI.Tucson.Tests
 
             var recorded = Recorded();
             await local.VideoDeleteAdd(1, recorded, "rtsp://10.0.0.9/other", null, null);
-            await Eventually(() => _receiver.Count("Out") == 2);
+            await Eventually(() => _receiver.Count("Out") == 2, 3000);
             Assert.Same(info, local.GetVideoInfo(1));
             Assert.False(HasVideo(local, firstHandle));
             Assert.Equal(("rtsp://10.0.0.9/other", recorded.Anchor.ToMillisSinceEpoch()), (OnDecoder(local, 1).Url, OnDecoder(local, 1).PlayState.Anchor));
@@ -275,6 +278,21 @@ namespace Dranetia.Phoenix.UI.Tucson.Tests
 
             Assert.Equal(("req-7", immersive), (response.Id, response.Result.Success));
             Assert.Equal(immersive, response.DividerValues != null);
+            if (immersive)
+            {
+                var set = Request.CreateBuilder().SetId("set-9").SetSetAbsoluteCoords(libTucson.Iptz.Coordinates.CreateBuilder()
+                    .SetX(270).SetY(-30).SetZ(0.5).SetSubCellID(SubCell.Bottom).Build()).Build();
+                var get = Request.CreateBuilder().SetId("get-9")
+                    .SetGetAbsoluteCoords(GetAbsoluteCoords.CreateBuilder().SetSubCellID(SubCell.Bottom).Build()).Build();
+
+                Assert.True(new TucsonResponse(await _rig.Local.VideoElementControl(1, set)).Success);
+                var read = new TucsonResponse(await _rig.Local.VideoElementControl(1, get));
+
+                Assert.Equal(("get-9", true), (read.Id, read.Success));
+                Assert.Equal(new Coordinates(270, -30, 0.5, SubCell.Bottom), read.Coords.ToTucsonCoordinates());
+                var onDecoder = OnDecoder(_rig.Local, 1).Immersive.CoordinatesOf(CellID.BOTTOM);
+                Assert.Equal((270.0, -30.0, 0.5), (onDecoder.X, onDecoder.Y, onDecoder.Z));
+            }
         }
 
         [Fact]
