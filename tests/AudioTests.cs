@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
+using System.Net;
 using System.Threading.Tasks;
 using Dranetia.Phoenix.Interfaces.Streaming;
 using Dranetia.Phoenix.UI.Tucson.Core;
@@ -77,29 +78,20 @@ namespace Dranetia.Phoenix.UI.Tucson.Tests
         }
 
         [Fact]
-        public void RestoreAddsAgainOnlyWhatTheDecoderLost()
+        public async Task Reconnect_KeepsAudioTheDecoderPlays_ReaddsLostAudio_AndDeletesStrayAudio()
         {
             var lost = NewModel("camera-1");
             var kept = NewModel("camera-2");
             Ran(Audio.AudioAdd(lost));
             Ran(Audio.AudioAdd(kept));
-            var keptHandle = kept.Handle;
-            _module.Tombstone.audioDelete(lost.Handle);
-
-            Ran(Audio.RestoreAudio());
-            Assert.Equal(keptHandle, kept.Handle);
-            Assert.Equal(Playing(lost, kept), Audios());
-        }
-
-        [Fact]
-        public void AudioTheDecoderPlaysForNoOneIsDeleted()
-        {
-            var known = NewModel("camera-1");
-            Ran(Audio.AudioAdd(known));
+            var (lostHandle, keptHandle) = (lost.Handle, kept.Handle);
+            _module.Tombstone.audioDelete(lostHandle);
             _module.Tombstone.audioAdd("rtsp://stray/audio", new global::Common.PlayState(0, 0, 1), false);
 
-            Ran(Audio.DeleteUnknownAudio());
-            Assert.Equal(Playing(known), Audios());
+            _module.Events.OnConnected(IPAddress.Loopback, 0);
+            await VideoRig.Eventually(() => lost.Handle != lostHandle && Audios().Count == 2, 3000);
+            Assert.Equal(keptHandle, kept.Handle);
+            Assert.Equal(Playing(lost, kept), Audios());
         }
 
         [Fact]

@@ -4,7 +4,9 @@ using System.Linq;
 using System.Net;
 using System.Threading.Tasks;
 using Dranetia.Phoenix.Common.Threading;
+using Dranetia.Phoenix.Interfaces.Streaming;
 using Dranetia.Phoenix.UI.Tucson.Core;
+using Dranetia.Phoenix.UI.Tucson.Core.Models;
 using Dranetia.Phoenix.UI.Tucson.Core.Configuration;
 using Dranetia.Phoenix.UI.Tucson.Exceptions;
 using Dranetia.Phoenix.UI.Tucson.Properties;
@@ -125,6 +127,31 @@ namespace Dranetia.Phoenix.UI.Tucson.Tests
             Assert.True(_config.LocalDecoder.IsConnected);
             Assert.Equal(3, Assert.Single(_config.Decoders).Key);
             Assert.Equal(2, new TucsonConfig(_path).MonitorConfigurations.Count());
+        }
+
+        [Fact]
+        public async Task LocalDecoderConnection_DeletesStrayAudio_AndRestoresKnownAudioAfterAReboot()
+        {
+            Host("");
+            using (var other = new OtherStation("127.0.0.1", 5001))
+            {
+                other.Connection.audioAdd("rtsp://stray/audio", new global::Common.PlayState(0, 0, 1), false);
+
+                await _server.StartAsync();
+                await VideoRig.Eventually(() => AudioLocalModule.Audios().Count == 0, 3000);
+
+                var models = new[] { new AudioModel("rtsp://camera-1/audio", ProtocolType.HTTP), new AudioModel("https://camera-2/audio.m3u8", ProtocolType.Hls),
+                    new AudioModel("rtsp://nvr/clip", VideoRig.Recorded(), ProtocolType.HTTP) };
+                foreach (var model in models)
+                {
+                    await _config.AudioDecoder.AudioAdd(model);
+                }
+                var old = models.Select(m => m.Handle).ToList();
+                other.Connection.Reboot();
+
+                await VideoRig.Eventually(() => models.All(m => m.IsPlaying && !old.Contains(m.Handle)) &&
+                    AudioLocalModule.Audios().Keys.SequenceEqual(models.Select(m => m.Handle).OrderBy(h => h)), 5000);
+            }
         }
 
         [Fact]

@@ -407,6 +407,20 @@ namespace Dranetia.Phoenix.UI.Tucson.Core
         void TombstoneEventInterface.OnConnected(IPAddress ip, int port)
         {
             Decoder.OnConnected();
+            // Only the local decoder's subscriber has an audio handler; its audio is restored on
+            // each connect, as the decoder restores its videos.
+            if (AudioEventHandler is AudioEventHandler { Decoder: var audioDecoder })
+            {
+                RestoreAudio(audioDecoder).RunAsync();
+            }
+        }
+
+        private static async Task RestoreAudio(AudioDecoder audioDecoder)
+        {
+            // One status read serves both: stray audio is deleted, then known audio the decoder
+            // no longer has is added again.
+            var audioStatus = await audioDecoder.GetStatus();
+            await Task.WhenAll(audioDecoder.DeleteUnknownAudio(audioStatus), audioDecoder.RestoreAudio(audioStatus));
         }
 
         void TombstoneEventInterface.OnDisconnected()
