@@ -123,20 +123,28 @@ namespace Dranetia.Phoenix.UI.Tucson.Tests
         }
 
         [Fact]
-        public async Task ModifyAndRotate_ReachTheDecoder_AndQueuedModifiesEndWithTheLast()
+        public async Task QueuedBehindASlowDecoder_StepPlayStepEndsPausedAtTheLastStep_AndModifiesEndWithTheLast()
         {
-            var local = _rig.Local;
-            var info = await Play(local, 1, "rtsp://10.0.0.1/live", _receiver);
-            var video = OnDecoder(local, 1);
-
+            var enhanced = _rig.Enhanced;
+            var info = await Play(enhanced, 1, "file:///clips/a.mp4", _receiver, Recorded());
+            var video = OnDecoder(enhanced, 1);
+            var (a, b) = (Instant.FromMillisecondsSinceUnixEpoch(1_500_000_000_000), Instant.FromMillisecondsSinceUnixEpoch(1_500_000_060_000));
             var crop = new Region(0.25, 0.25, 0.5, 0.5);
-            var modifies = Enumerable.Range(1, 20).Select(i => local.VideoModify(1, new Region(i, 2 * i, 100 + i, 50 + i), crop)).ToArray();
-            var all = Task.WhenAll(modifies);
+
+            Task all;
+            lock (StandIn(enhanced))
+            {
+                // The decoder answers nothing while it is locked: the rotate is taken first, the rest wait behind it.
+                var requests = new[] { enhanced.VideoRotate(1, 270), enhanced.VideoStepForward(1, a), enhanced.VideoPlay(1, Recorded()), enhanced.VideoStepForward(1, b) }
+                    .Concat(Enumerable.Range(1, 20).Select(i => enhanced.VideoModify(1, new Region(i, 2 * i, 100 + i, 50 + i), crop)));
+                all = Task.WhenAll(requests.ToArray());
+                Thread.Sleep(500);
+            }
+
             Assert.Same(all, await Task.WhenAny(all, Task.Delay(5000)));
+            Assert.Equal((b.ToMillisSinceEpoch(), 0.0), (video.PlayState.Anchor, video.PlayState.Speed));
             Assert.Equal((new System.Windows.Int32Rect(20, 40, 120, 70), new System.Windows.Rect(0.25, 0.25, 0.5, 0.5)), (video.Region, video.Crop.Value));
             Assert.Equal((20.0, crop), (info.Region.X, info.CropRegion));
-
-            await local.VideoRotate(1, 270);
             Assert.Equal((270, 270), (video.Rotation, info.Rotation));
         }
 

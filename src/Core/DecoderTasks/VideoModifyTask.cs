@@ -5,8 +5,8 @@ using DecoderStatus = libTucson.utils.Status;
 namespace Dranetia.Phoenix.UI.Tucson.Core.DecoderTasks
 {
     /// <summary>
-    /// A change of one video's region and crop. It replaces a waiting change of the same video,
-    /// which it makes needless.
+    /// A change of one video's region and crop. It replaces the newest waiting task when that is a
+    /// change of the same video, which it makes needless.
     /// </summary>
     public class VideoModifyTask : DecoderTask, ISwappable<DecoderTask>
     {

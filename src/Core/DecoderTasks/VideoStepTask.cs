@@ -7,8 +7,9 @@ namespace Dranetia.Phoenix.UI.Tucson.Core.DecoderTasks
 {
     /// <summary>
     /// A step forward of one video from an anchor time, or by one frame when the anchor is
-    /// Instant(0). A step to an anchor replaces a waiting step of the same video, since it goes to
-    /// a set time anyway; a frame step replaces nothing, so no frame is lost.
+    /// Instant(0). A step to an anchor replaces the newest waiting task when that is a step of the
+    /// same video, since it goes to a set time anyway; a frame step replaces nothing, so no frame
+    /// is lost.
     /// </summary>
     public class VideoStepTask : DecoderTask, ISwappable<DecoderTask>
     {

@@ -7,8 +7,8 @@ namespace Dranetia.Phoenix.Common.Collections
 {
     /// <summary>
     /// A first-in first-out queue of boxed items in which a new item that is ISwappable may take
-    /// the place of a waiting one: it is put into the waiting item's box, so it runs at that
-    /// position, and the waiting item is dropped.
+    /// the place of the newest waiting one: it is put into that item's box, which is the last, so
+    /// nothing runs ahead of a later item, and the waiting item is dropped.
     /// </summary>
     public class SwappableQueue<T> : ConcurrentQueue<StrongBox<T>>, IProducerConsumerCollection<StrongBox<T>>
     {
@@ -29,8 +29,8 @@ namespace Dranetia.Phoenix.Common.Collections
         }
 
         /// <summary>
-        /// Puts the item into the newest waiting box whose item it can replace. False, with the
-        /// queue unchanged, when it is not ISwappable or replaces none.
+        /// Puts the item into the newest waiting box when it can replace that box's item. False,
+        /// with the queue unchanged, when it is not ISwappable or can't replace it.
         /// </summary>
         internal bool TrySwap(StrongBox<T> item)
         {
@@ -43,8 +43,8 @@ namespace Dranetia.Phoenix.Common.Collections
             // and its new item will be taken.
             lock (_takeLock)
             {
-                var pending = this.LastOrDefault(box => swappable.CanReplace(box.Value));
-                if (pending == null)
+                var pending = this.LastOrDefault();
+                if (pending == null || !swappable.CanReplace(pending.Value))
                 {
                     return false;
                 }
