@@ -4,6 +4,7 @@ using System.IO;
 using System.Linq;
 using System.Runtime.CompilerServices;
 using System.Security.Cryptography;
+using System.Threading;
 using System.Threading.Tasks;
 using GalaSoft.MvvmLight.Messaging;
 using libTucson;
@@ -102,6 +103,21 @@ namespace Dranetia.Phoenix.UI.Tucson.Decoders
         public string GetFtpPassword()
         {
             return _ftpPassword;
+        }
+
+        /// <summary>
+        /// The snapshot file lies on the decoder: it carries the login of the decoder's FTP service.
+        /// </summary>
+        public override async Task<SnapshotInfo> VideoSnapshot(int videoId, CancellationToken cancelToken)
+        {
+            var info = await base.VideoSnapshot(videoId, cancelToken);
+            if (info != null)
+            {
+                info.SnapshotUser = "phoenix";
+                info.SnapshotPassword = GetFtpPassword();
+            }
+
+            return info;
         }
 
         /// <summary>
