@@ -411,16 +411,8 @@ namespace Dranetia.Phoenix.UI.Tucson.Core
             // each connect, as the decoder restores its videos.
             if (AudioEventHandler is AudioEventHandler { Decoder: var audioDecoder })
             {
-                RestoreAudio(audioDecoder).RunAsync();
+                audioDecoder.DeleteUnknownAndRestoreAudio().RunAsync();
             }
-        }
-
-        private static async Task RestoreAudio(AudioDecoder audioDecoder)
-        {
-            // One status read serves both: stray audio is deleted, then known audio the decoder
-            // no longer has is added again.
-            var audioStatus = await audioDecoder.GetStatus();
-            await Task.WhenAll(audioDecoder.DeleteUnknownAudio(audioStatus), audioDecoder.RestoreAudio(audioStatus));
         }
 
         void TombstoneEventInterface.OnDisconnected()
