@@ -5,6 +5,7 @@ using System.Linq;
 using System.Net;
 using System.Threading.Tasks;
 using Dranetia.Phoenix.UI.Tucson.Core;
+using Dranetia.Phoenix.UI.Tucson.Exceptions;
 using libTucson.Device;
 using libTucson.Errors;
 using libTucson.utils;
@@ -97,6 +98,13 @@ namespace Dranetia.Phoenix.UI.Tucson.Tests
             var handle = Export(_input, receiver);
             _module.Events.OnVxdFileIOError(handle, new FileIOError(code));
             Assert.Contains("Error: " + text, receiver.Calls);
+        }
+
+        [Fact]
+        public void AnExportTheDecoderRefuses_ThrowsItsResponseStatus()
+        {
+            var e = Assert.Throws<DecoderResponseException>(() => Exporter.Add(_input, "", new ExportReceiver()));
+            Assert.Equal(DecoderResponseStatus.InvalidValue, e.ResponseStatus);
         }
 
         [Fact]

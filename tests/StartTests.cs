@@ -170,8 +170,8 @@ namespace Dranetia.Phoenix.UI.Tucson.Tests
                 Assert.Null(At("127.0.0.42").LockHolder);
             }
             var status = new TombstoneStatus();
-            Assert.Equal(Status.DISCONNECTED, remote.getStatus(ref status));
-            Assert.Equal(Status.DISCONNECTED, local.getStatus(ref status));
+            Assert.Equal(Status.STATUS_TCN_DISCONNECTED, remote.getStatus(ref status));
+            Assert.Equal(Status.STATUS_TCN_DISCONNECTED, local.getStatus(ref status));
         }
 
         public void Dispose()

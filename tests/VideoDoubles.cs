@@ -217,14 +217,14 @@ namespace Dranetia.Phoenix.UI.Tucson.Tests
             }
         }
 
-        /// <summary>Adds a video and waits for its first frame.</summary>
+        /// <summary>Adds a video and waits for its first frame and the cell event after it.</summary>
         public static async Task<VideoInfo> Play(DecoderBase decoder, int id, string uri, RecordingReceiver receiver, PlayParameter play = null,
             PipelineType pipeline = PipelineType.Snowbird, int layer = 7, string stepDown = null, bool downgraded = false, Region region = null)
         {
-            var outs = receiver.Count("Out");
+            var cells = receiver.Calls.Count(c => c.StartsWith("AspectRatio"));
             await decoder.VideoAdd(id, uri, stepDown, null, region ?? new Region(0, 0, 640, 360), layer, play ?? Live(), downgraded,
                 new VideoConfiguration { PipelineType = pipeline, ProtocolType = Interfaces.Streaming.ProtocolType.Hls }, receiver, receiver);
-            await Eventually(() => decoder.GetVideoInfo(id)?.IsPlaying == true && receiver.Count("Out") > outs, 3000);
+            await Eventually(() => decoder.GetVideoInfo(id)?.IsPlaying == true && receiver.Calls.Count(c => c.StartsWith("AspectRatio")) > cells, 3000);
             return decoder.GetVideoInfo(id);
         }
 

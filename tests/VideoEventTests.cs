@@ -22,6 +22,8 @@ namespace Dranetia.Phoenix.UI.Tucson.Tests
     {
         private VideoRig _rig;
         private readonly RecordingReceiver _receiver = new RecordingReceiver();
+        /// <summary>What the stand-in tells of a video's first frame: Out, then its size (640x360 in Play).</summary>
+        private static readonly string[] FirstFrame = { "Out", "Cell 640x360", "AspectRatio 1.78" };
 
         public async Task InitializeAsync() => _rig = await StartAsync();
 
@@ -41,7 +43,7 @@ namespace Dranetia.Phoenix.UI.Tucson.Tests
 
             _rig.Events(_rig.Local).OnVideoEvent("msg", videoEvent, info.Handle);
 
-            await Eventually(() => _receiver.Calls.Last() == expected && _receiver.Calls.Count == 2, 3000);
+            await Eventually(() => _receiver.Calls.Last() == expected && _receiver.Calls.Count == 4, 3000);
             Assert.Equal(stillPlaying, info.IsPlaying);
             Assert.Equal(videoEvent == VideoEvent.W_QUALITY_SECONDARY, info.IsSelfDowngraded);
         }
@@ -69,20 +71,21 @@ namespace Dranetia.Phoenix.UI.Tucson.Tests
         [Fact]
         public async Task StreamStateEvents_ReachTheReceiverAndTheTimestampProvider()
         {
-            var info = await Play(_rig.Local, 1, "rtsp://10.0.0.1/live", _receiver);
-            var events = _rig.Events(_rig.Local);
             var times = new ConcurrentQueue<StreamTime>();
             using (_rig.Timestamps.Subscribe(new Observer(times.Enqueue)))
             {
-                events.OnTimestamp(info.Handle, 1_500_000_000_123);
+                var start = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
+                var info = await Play(_rig.Local, 1, "rtsp://10.0.0.1/live", _receiver);
+                await Eventually(() => times.Count >= 2, 3000);
+                Assert.All(times, t => Assert.Equal(1, t.VideoId));
+                Assert.InRange(times.First().TimeInMs, start, DateTimeOffset.UtcNow.ToUnixTimeMilliseconds());
+
+                var events = _rig.Events(_rig.Local);
                 events.OnBuffering(info.Handle, 1_500_000_000_000, 40, true);
                 events.OnLineCountersChanged(info.Handle, new List<string> { "north", "south" });
-                events.OnVideoCellEvent("cell", info.Handle, new VideoCellChange(new System.Drawing.Size(1920, 1080)));
+                Assert.Equal(FirstFrame.Concat(new[] { "Rebuffering 1500000000000", "Buffering 40", "LineCounters north,south" }), _receiver.Calls);
+                Assert.Equal(40, info.BufferingPercent);
             }
-
-            Assert.Equal((1, 1_500_000_000_123), (times.Single().VideoId, times.Single().TimeInMs));
-            Assert.Equal(new[] { "Out", "Rebuffering 1500000000000", "Buffering 40", "LineCounters north,south", "Cell 1920x1080", "AspectRatio 1.78" }, _receiver.Calls);
-            Assert.Equal(40, info.BufferingPercent);
         }
 
         [Fact]
@@ -96,7 +99,7 @@ namespace Dranetia.Phoenix.UI.Tucson.Tests
             _rig.Events(_rig.Local).OnVideoEvent("out", VideoEvent.VOut, info.Handle);
 
             Assert.True(info.IsPlaying);
-            Assert.Equal(new[] { "Out" }, _receiver.Calls);
+            Assert.Equal(FirstFrame, _receiver.Calls);
         }
 
         [Fact]
@@ -127,9 +130,10 @@ namespace Dranetia.Phoenix.UI.Tucson.Tests
 
             _rig.Events(_rig.Local).OnVideoEvent("down", VideoEvent.NETWORK_DOWN, info.Handle);
 
-            await Eventually(() => _receiver.Calls.Count == 2, 4000);
+            var expected = FirstFrame.Concat(playerStopped ? FirstFrame : new[] { "Error EndOfStream" }).ToArray();
+            await Eventually(() => _receiver.Calls.Count == expected.Length, 4000);
             await Task.Delay(playerStopped ? 2500 : 100);
-            Assert.Equal(playerStopped ? new[] { "Out", "Out" } : new[] { "Out", "Error EndOfStream" }, _receiver.Calls);
+            Assert.Equal(expected, _receiver.Calls);
         }
 
         [Fact]
@@ -141,7 +145,7 @@ namespace Dranetia.Phoenix.UI.Tucson.Tests
                 Assert.IsType<FakeVideoEventSubscriber>(rig.Subscribers.Get(rig.Local));
                 var info = await Play(rig.Local, 1, "rtsp://10.0.0.1/live", _receiver);
                 Assert.True(info.IsPlaying);
-                Assert.Equal(new[] { "Out" }, _receiver.Calls);
+                Assert.Equal(FirstFrame, _receiver.Calls);
             }
             finally
             {

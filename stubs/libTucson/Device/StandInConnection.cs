@@ -19,7 +19,8 @@ namespace libTucson.Device
 {
     /// <summary>
     /// One client's session with a decoder. Commands before connectReq, after disconnectReq or while the decoder reboots
-    /// return DISCONNECTED; unknown handles give NOT_FOUND.
+    /// return DISCONNECTED; unknown handles give NOT_FOUND. The status, audio and export calls answer in the STATUS_*
+    /// codes instead (see <see cref="StatusCode(Status)"/>).
     /// </summary>
     public sealed class StandInConnection : TombstoneInterface
     {
@@ -71,7 +72,8 @@ namespace libTucson.Device
 
         internal void RaiseConnected() => Raise(l => l.OnConnected(_decoder.Address, (int)(StandInDecoder.NowMs / 1000)));
 
-        internal void RaiseConnectionLost() => Task.Run(() => _tucson.Listener?.OnConnectionLost(this));
+        /// <summary>Queued with the connection's events, so the library hears of the loss before OnDisconnected.</summary>
+        internal void RaiseConnectionLost() => Raise(_ => _tucson.Listener?.OnConnectionLost(this));
 
         /// <summary>Ends the session for good (RemoveTombstone, Destruct): its lock is released.</summary>
         internal void End()
@@ -156,9 +158,11 @@ namespace libTucson.Device
         /// <summary>Starts a video; Out follows when its first frame shows.</summary>
         public ProcessAddResponse videoAdd(StreamSettings.StreamSettings settings) => Add(!string.IsNullOrEmpty(settings?.Uri), handle =>
         {
-            _decoder.Videos.Add(handle, new StandInVideo(handle, settings, this));
+            var video = new StandInVideo(handle, settings, this);
+            _decoder.Videos.Add(handle, video);
             _decoder.Log($"Video {handle} added: {settings.Uri}");
             StartVideo(handle);
+            RaiseTimestamps(video);
         });
 
         public Status videoModify(uint streamHandle, Int32Rect windowRect) => SetVideo(streamHandle, v =>
@@ -254,7 +258,9 @@ namespace libTucson.Device
             {
                 var w = width > 0 ? (int)Math.Min(width, 8192) : v.Region.Width > 0 ? v.Region.Width : StandInDecoder.DisplayWidth;
                 var h = height > 0 ? (int)Math.Min(height, 8192) : v.Region.Height > 0 ? v.Region.Height : StandInDecoder.DisplayHeight;
-                r.Path = _decoder.WriteImage($"snapshot-{streamHandle}", w, h);
+                var name = _decoder.WriteImage($"snapshot-{streamHandle}", w, h);
+                // The local decoder's snapshot is a file on this machine, which the host opens by its full path.
+                r.Path = _decoder.Address.Equals(IPAddress.Loopback) ? _decoder.PathOf(name) : name;
                 r.Time = v.PositionAt(StandInDecoder.NowMs);
             });
 
@@ -273,8 +279,7 @@ namespace libTucson.Device
 
         public Status videoSetMaxToIFrame(uint videoHandle) => SetVideo(videoHandle, v => v.Mode = StartUpMode.MODE_I_FRAME);
 
-        public VideoGetCellInfoResponse videoGetCellInfo(uint streamHandle) => Query(streamHandle, s => new VideoGetCellInfoResponse(s),
-            (v, r) => r.Info = new VideoCellChange(new System.Drawing.Size(v.Region.Width, v.Region.Height)));
+        public VideoGetCellInfoResponse videoGetCellInfo(uint streamHandle) => Query(streamHandle, s => new VideoGetCellInfoResponse(s), (v, r) => r.Info = CellOf(v));
 
         /// <summary>Stops the player; the tile stays until deleted and videoPlay starts it again.</summary>
         public VideoStopResponse videoStop(uint streamHandle) => new VideoStopResponse(SetVideo(streamHandle, v =>
@@ -402,7 +407,7 @@ namespace libTucson.Device
                 target.VideoStreamCount = _decoder.Videos.Values.Count(v => !v.IsStopped) + _decoder.Exports.Values.Count(e => !e.IsDone);
             });
             ts = target;
-            return status;
+            return StatusCode(status);
         }
 
         public Status getSystemTime(ref long msec)
@@ -595,7 +600,7 @@ namespace libTucson.Device
         #region Audio and exports
 
         /// <summary>Starts an audio stream; AUDIO_EVENT_STREAM_START follows.</summary>
-        public ProcessAddResponse audioAdd(string audioUrl, PlayState playState, bool forceTcp) => Add(!string.IsNullOrEmpty(audioUrl), handle =>
+        public ProcessAddResponse audioAdd(string audioUrl, PlayState playState, bool forceTcp) => StatusCode(Add(!string.IsNullOrEmpty(audioUrl), handle =>
         {
             _decoder.Audios.Add(handle, new StandInProcess(handle, audioUrl) { ForceTcp = forceTcp });
             Later(() =>
@@ -605,24 +610,24 @@ namespace libTucson.Device
                     Raise(l => l.OnAudioEvent(audioUrl, AudioEvent.AUDIO_EVENT_STREAM_START, handle));
                 }
             });
-        });
+        }));
 
         /// <summary>Ends an audio stream; a handle the decoder doesn't have gives STATUS_INVALID_VALUE (the module takes it as gone).</summary>
-        public Status audioDelete(uint streamHandle) => Do(() => _decoder.Audios.Remove(streamHandle) ? OK : Status.STATUS_INVALID_VALUE);
+        public Status audioDelete(uint streamHandle) => StatusCode(Do(() => _decoder.Audios.Remove(streamHandle) ? OK : Status.NOT_FOUND));
 
         /// <summary>
         /// Exports (copies) the input (file URL or path) to the output file: Out when it starts, EndOfStream when done,
         /// OnVxdFileIOError when a file can't be read or written. Relative paths are in the decoder's folder.
         /// </summary>
         public ProcessAddResponse ExportAdd(string inputFileUrl, string outputFile) =>
-            Add(!string.IsNullOrEmpty(inputFileUrl) && !string.IsNullOrEmpty(outputFile), handle =>
+            StatusCode(Add(!string.IsNullOrEmpty(inputFileUrl) && !string.IsNullOrEmpty(outputFile), handle =>
             {
                 var export = new StandInProcess(handle, inputFileUrl) { Output = outputFile };
                 _decoder.Exports.Add(handle, export);
                 Later(() => Export(export));
-            });
+            }));
 
-        public Status ExportDelete(uint processHandle) => Do(() => _decoder.Exports.Remove(processHandle) ? OK : Status.NOT_FOUND);
+        public Status ExportDelete(uint processHandle) => StatusCode(Do(() => _decoder.Exports.Remove(processHandle) ? OK : Status.NOT_FOUND));
 
         private void Export(StandInProcess export)
         {
@@ -668,6 +673,15 @@ namespace libTucson.Device
         }
 
         private Status Set(Action change) => Do(() => Check(true, change));
+
+        /// <summary>
+        /// A failure in the STATUS_* codes, as the status, audio and export calls answer: STATUS_TCN_DISCONNECTED while the
+        /// decoder is down or the session closed, STATUS_INVALID_VALUE for a bad argument or an unknown handle.
+        /// </summary>
+        private static Status StatusCode(Status status) => status == Status.DISCONNECTED ? Status.STATUS_TCN_DISCONNECTED
+            : status == Status.INVALID_ARGUMENT || status == Status.NOT_FOUND ? Status.STATUS_INVALID_VALUE : status;
+
+        private static ProcessAddResponse StatusCode(ProcessAddResponse response) => new ProcessAddResponse(StatusCode(response.Result), response.NewProcessHandle);
 
         /// <summary>Applies <paramref name="change"/> when the arguments are <paramref name="valid"/>, else INVALID_ARGUMENT.</summary>
         private static Status Check(bool valid, Action change)
@@ -754,18 +768,39 @@ namespace libTucson.Device
         private static bool IsMulticast(IPAddress address) => address.AddressFamily == System.Net.Sockets.AddressFamily.InterNetwork
             ? (address.GetAddressBytes()[0] & 0xF0) == 224 : address.IsIPv6Multicast;
 
-        /// <summary>Shows the first frame after the start-up time: Out to the session that added the video.</summary>
+        /// <summary>
+        /// Shows the first frame after the start-up time: Out, then the frame size (a cell event), to the session that added
+        /// the video.
+        /// </summary>
         private void StartVideo(uint handle) => Later(() =>
         {
             if (_decoder.Videos.TryGetValue(handle, out var video) && !video.IsStopped && video.OutAtMs == 0)
             {
                 video.OutAtMs = StandInDecoder.NowMs;
+                var cell = CellOf(video);
                 video.Owner.Raise(l => l.OnVideoEvent(video.Url, VideoEvent.Out, handle));
+                video.Owner.Raise(l => l.OnVideoCellEvent(video.Url, handle, cell));
             }
         });
 
-        /// <summary>Runs <paramref name="action"/> under the decoder's lock after the start-up time, if the decoder is up.</summary>
-        private void Later(Action action) => Task.Delay(StandInDecoder.StartupMillis).ContinueWith(_ =>
+        private static VideoCellChange CellOf(StandInVideo video) => new VideoCellChange(new System.Drawing.Size(video.Region.Width, video.Region.Height));
+
+        /// <summary>While the video is on the decoder, the stream time it shows, a few times a second when it plays.</summary>
+        private void RaiseTimestamps(StandInVideo video) => Later(() =>
+        {
+            if (IsSessionOpen && _decoder.Videos.TryGetValue(video.Handle, out var current) && current == video)
+            {
+                if (IsRunning(video))
+                {
+                    var time = video.PositionAt(StandInDecoder.NowMs);
+                    Raise(l => l.OnTimestamp(video.Handle, time));
+                }
+                RaiseTimestamps(video);
+            }
+        }, StandInDecoder.TimestampMillis);
+
+        /// <summary>Runs <paramref name="action"/> under the decoder's lock after <paramref name="millis"/> (the start-up time), if the decoder is up.</summary>
+        private void Later(Action action, int millis = StandInDecoder.StartupMillis) => Task.Delay(millis).ContinueWith(_ =>
         {
             lock (_decoder)
             {

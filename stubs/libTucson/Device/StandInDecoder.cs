@@ -26,6 +26,8 @@ namespace libTucson.Device
         public const int BootMillis = 1000;
         /// <summary>How long a video, audio or export takes to start (until its first frame / start event).</summary>
         public const int StartupMillis = 100;
+        /// <summary>How often a playing video tells the stream time it shows.</summary>
+        public const int TimestampMillis = 250;
         /// <summary>Size of the decoder's display output.</summary>
         public const int DisplayWidth = 1920, DisplayHeight = 1080;
 
@@ -131,8 +133,8 @@ namespace libTucson.Device
             SpinnerFrames = null;
             foreach (var connection in OpenConnections)
             {
-                connection.Raise(l => l.OnDisconnected());
                 connection.RaiseConnectionLost();
+                connection.Raise(l => l.OnDisconnected());
             }
 
             Task.Delay(BootMillis).ContinueWith(_ =>
