@@ -95,7 +95,7 @@ namespace Dranetia.Phoenix.UI.Tucson.Tests
         {
             Start(Enhanced(2, 52) + Enhanced(3, 53));
             var configs = _config.MonitorConfigurations.ToList();
-            await Task.WhenAll(configs.Select(_factory.AddDecoder));
+            await TestEnvironment.OnUiThread(() => Task.WhenAll(configs.Select(_factory.AddDecoder)));
             var connections = _config.Decoders.Values.Select(d => d.GetTombstoneInterface()).ToList();
 
             await _factory.RemoveDecoder(configs[0], disconnectDesktop: true);
@@ -113,7 +113,7 @@ namespace Dranetia.Phoenix.UI.Tucson.Tests
             Start(null);
             var orphans = new[] { 54, 55 }.Select(n => new MonitorConfig(new Monitor(), ConnectionOption.Decoder, Ip(n))).ToList();
 
-            await Task.WhenAll(orphans.Select(_factory.DisconnectDecoder));
+            await TestEnvironment.OnUiThread(() => Task.WhenAll(orphans.Select(_factory.DisconnectDecoder)));
 
             Assert.Empty(_config.Decoders);
             AssertReleased(54, 55);
@@ -150,9 +150,9 @@ namespace Dranetia.Phoenix.UI.Tucson.Tests
             Start(Enhanced(2, 57) + Enhanced(3, 58));
             var local = await _factory.AddLocalDecoder();
             var configs = _config.MonitorConfigurations.ToList();
-            await Task.WhenAll(configs.Select(_factory.AddDecoder));
+            await TestEnvironment.OnUiThread(() => Task.WhenAll(configs.Select(_factory.AddDecoder)));
 
-            await _factory.RemoveAllEnhancedDecoders();
+            await TestEnvironment.OnUiThread(_factory.RemoveAllEnhancedDecoders);
 
             Assert.Empty(_config.Decoders);
             Assert.All(configs, c => Assert.Equal((ConnectionOption.Direct, ConnectionState.Connected), (c.ConnectionOption, c.ConnectionState)));
@@ -165,7 +165,7 @@ namespace Dranetia.Phoenix.UI.Tucson.Tests
         public async Task NtpChange_ReachesEachDecoder()
         {
             Start(Enhanced(2, 57) + Enhanced(3, 58));
-            await Task.WhenAll(_config.MonitorConfigurations.Select(_factory.AddDecoder));
+            await TestEnvironment.OnUiThread(() => Task.WhenAll(_config.MonitorConfigurations.Select(_factory.AddDecoder)));
 
             Messenger.Default.Send(new NtpChangedMessage("ntp1.test, ntp2.test"));
 

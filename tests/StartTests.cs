@@ -57,7 +57,7 @@ namespace Dranetia.Phoenix.UI.Tucson.Tests
         {
             Host(Enhanced(2, "127.0.0.40"), "<MonitorConfig ConnectionOption=\"Decoder\" Decoder=\"127.0.0.41\" />");
 
-            await _server.StartAsync();
+            await TestEnvironment.OnUiThread(_server.StartAsync);
 
             Assert.True(_config.LocalDecoder.IsConnected);
             Assert.True(_config.LocalDecoder.Monitors.Single().IsPrimary);
@@ -98,7 +98,7 @@ namespace Dranetia.Phoenix.UI.Tucson.Tests
             {
                 Host(Enhanced(2, "127.0.0.43"), fakeSubscribers: true);
 
-                await _server.StartAsync();
+                await TestEnvironment.OnUiThread(_server.StartAsync);
 
                 Assert.IsType<FakeTombstoneInterface>(_config.LocalDecoder.GetTombstoneInterface());
                 Assert.True(_config.LocalDecoder.IsConnected);
@@ -117,7 +117,7 @@ namespace Dranetia.Phoenix.UI.Tucson.Tests
         {
             Host(Enhanced(2, null) + Enhanced(3, "127.0.0.44"));
 
-            var error = await Assert.ThrowsAsync<AggregateException>(_server.StartAsync);
+            var error = await Assert.ThrowsAsync<AggregateException>(() => TestEnvironment.OnUiThread(_server.StartAsync));
 
             var failure = Assert.IsType<DecoderConnectionException>(Assert.Single(error.InnerExceptions));
             Assert.IsType<NullReferenceException>(failure.InnerException);
@@ -137,7 +137,7 @@ namespace Dranetia.Phoenix.UI.Tucson.Tests
             {
                 other.Connection.audioAdd("rtsp://stray/audio", new global::Common.PlayState(0, 0, 1), false);
 
-                await _server.StartAsync();
+                await TestEnvironment.OnUiThread(_server.StartAsync);
                 await VideoRig.Eventually(() => AudioLocalModule.Audios().Count == 0, 3000);
 
                 var models = new[] { new AudioModel("rtsp://camera-1/audio", ProtocolType.HTTP), new AudioModel("https://camera-2/audio.m3u8", ProtocolType.Hls),
@@ -158,7 +158,7 @@ namespace Dranetia.Phoenix.UI.Tucson.Tests
         public async Task Stop_ReleasesEveryDecoder()
         {
             Host(Enhanced(2, "127.0.0.42"));
-            await _server.StartAsync();
+            await TestEnvironment.OnUiThread(_server.StartAsync);
             var local = _config.LocalDecoder.GetTombstoneInterface();
             var remote = _config.Decoders[2].GetTombstoneInterface();
 
