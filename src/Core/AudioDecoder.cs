@@ -176,88 +176,70 @@ namespace Dranetia.Phoenix.UI.Tucson.Core
 
         internal Task DeleteUnknownAudio(AudioStatus audioStatus = null)
         {
-            return AddTask(() => DeleteUnknownAudioCore(audioStatus));
+
+            return AddTask(() =>
+            {
+                if (audioStatus == null)
+                {
+                    audioStatus = _tombstoneAudioInterface.GetStatus();
+                }
+
+                // Handles are compared as values; a known model whose handle is no longer on the
+                // decoder does not protect any handle.
+                var knownHandles = _knownAudio.Values.Select(model => model.Handle);
+                var unknownHandles = audioStatus.HandleList.Except(knownHandles);
+
+                foreach (var handle in unknownHandles)
+                {
+                    Logger.Debug($"Deleting unknown audio {handle}.");
+                    
+                    try
+                    {
+                        _tombstoneAudioInterface.AudioDelete(handle);
+                    }
+                    catch (DecoderResponseException exception)
+                    {
+                        Logger.Exception($"Exception while trying to delete unknown audio. Handle={handle}, " +
+                                         $"DecoderResponseStatus = {exception.ResponseStatus}.", exception);
+                    }
+                }
+            });
         }
 
         internal Task RestoreAudio(AudioStatus audioStatus = null)
         {
-            return AddTask(() => RestoreAudioCore(audioStatus));
-        }
-
-        /// <summary>
-        /// Deletes the audio on the decoder that isn't known, then adds again the known audio that the
-        /// decoder no longer has, from one status read in one task, as the decoder restores its videos
-        /// each time its connection comes up.
-        /// </summary>
-        internal Task DeleteUnknownAndRestoreAudio()
-        {
             return AddTask(() =>
             {
-                var audioStatus = _tombstoneAudioInterface.GetStatus();
-                DeleteUnknownAudioCore(audioStatus);
-                RestoreAudioCore(audioStatus);
+                // Returns before the status call when there is nothing to restore, which saves a
+                // round trip to the decoder.
+                if (_knownAudio.Count == 0)
+                {
+                    return;
+                }
+
+                if (audioStatus == null)
+                {
+                    audioStatus = _tombstoneAudioInterface.GetStatus();
+                }
+
+                foreach (var model in _knownAudio.Values)
+                {
+                    // Only streams that the decoder no longer reports are added again. Streams it
+                    // still has are left alone.
+                    if (!audioStatus.HandleList.Contains(model.Handle))
+                    {
+                        try
+                        {
+                            AudioAddCore(model, model.LastPlayParameter);
+                        }
+                        catch (DecoderResponseException exception)
+                        {
+                            Logger.Exception($"Exception while trying to restore audio {model}, " +
+                                             $"DecoderResponseStatus = {exception.ResponseStatus}.", exception);
+                        }
+                    }
+                }
             });
-        }
-
-        private void DeleteUnknownAudioCore(AudioStatus audioStatus)
-        {
-            if (audioStatus == null)
-            {
-                audioStatus = _tombstoneAudioInterface.GetStatus();
-            }
-
-            // Handles are compared as values; a known model whose handle is no longer on the
-            // decoder does not protect any handle.
-            var knownHandles = _knownAudio.Values.Select(model => model.Handle);
-            var unknownHandles = audioStatus.HandleList.Except(knownHandles);
-
-            foreach (var handle in unknownHandles)
-            {
-                Logger.Debug($"Deleting unknown audio {handle}.");
-                
-                try
-                {
-                    _tombstoneAudioInterface.AudioDelete(handle);
-                }
-                catch (DecoderResponseException exception)
-                {
-                    Logger.Exception($"Exception while trying to delete unknown audio. Handle={handle}, " +
-                                     $"DecoderResponseStatus = {exception.ResponseStatus}.", exception);
-                }
-            }
-        }
-
-        private void RestoreAudioCore(AudioStatus audioStatus)
-        {
-            // Returns before the status call when there is nothing to restore, which saves a
-            // round trip to the decoder.
-            if (_knownAudio.Count == 0)
-            {
-                return;
-            }
-
-            if (audioStatus == null)
-            {
-                audioStatus = _tombstoneAudioInterface.GetStatus();
-            }
-
-            foreach (var model in _knownAudio.Values)
-            {
-                // Only streams that the decoder no longer reports are added again. Streams it
-                // still has are left alone.
-                if (!audioStatus.HandleList.Contains(model.Handle))
-                {
-                    try
-                    {
-                        AudioAddCore(model, model.LastPlayParameter);
-                    }
-                    catch (DecoderResponseException exception)
-                    {
-                        Logger.Exception($"Exception while trying to restore audio {model}, " +
-                                         $"DecoderResponseStatus = {exception.ResponseStatus}.", exception);
-                    }
-                }
-            }
         }
 
         internal AudioModel GetAudioModelByHandle(uint handle)

@@ -411,7 +411,8 @@ namespace Dranetia.Phoenix.UI.Tucson.Core
             // each connect, as the decoder restores its videos.
             if (AudioEventHandler is AudioEventHandler { Decoder: var audioDecoder })
             {
-                audioDecoder.DeleteUnknownAndRestoreAudio().RunAsync();
+                audioDecoder.DeleteUnknownAudio().RunAsync();
+                audioDecoder.RestoreAudio().RunAsync();
             }
         }
 
