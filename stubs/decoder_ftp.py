@@ -28,13 +28,6 @@ class DecoderAuthorizer(DummyAuthorizer):
             raise AuthenticationFailed("Authentication failed.")
 
 
-class DecoderHandler(FTPHandler):
-    def ftp_TYPE(self, line):
-        # Like vsftpd's default on the decoder, ASCII mode is accepted but files are stored unconverted.
-        super().ftp_TYPE(line)
-        self._current_type = "i"
-
-
 def main():
     address = sys.argv[1]
     base = os.environ.get("TUCSON_STANDIN_DIR") or os.path.join(tempfile.gettempdir(), "tucson-standin")
@@ -42,9 +35,9 @@ def main():
     os.makedirs(folder, exist_ok=True)
     authorizer = DecoderAuthorizer()
     authorizer.add_user(USER, "", folder, perm="elradfmwMT")
-    DecoderHandler.authorizer = authorizer
-    DecoderHandler.banner = "Decoder FTP service ready."
-    server = FTPServer((address, 21), DecoderHandler)
+    FTPHandler.authorizer = authorizer
+    FTPHandler.banner = "Decoder FTP service ready."
+    server = FTPServer((address, 21), FTPHandler)
     server.serve_forever()
 
 

@@ -75,6 +75,14 @@ namespace Dranetia.Phoenix.UI.Tucson.Tests
 
             Ran(Audio.RestoreAudio());
             Assert.Empty(Audios());
+
+            // The decoder has already lost the audio: it is forgotten all the same.
+            var lost = NewModel("camera-3");
+            Ran(Audio.AudioAdd(lost));
+            _module.Tombstone.audioDelete(lost.Handle);
+            Ran(Audio.RemoveAllAudio());
+            Ran(Audio.RestoreAudio());
+            Assert.Empty(Audios());
         }
 
         [Fact]

@@ -33,8 +33,6 @@ namespace Dranetia.Phoenix.UI.Tucson.Tests
             {
                 _factory.Dispose();
                 Messenger.Default.Unregister(_factory);
-                // The factory leaves its enhanced decoders running.
-                _config.Decoders.Values.ToList().ForEach(d => d.Dispose());
             }
         }
 

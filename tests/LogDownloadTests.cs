@@ -23,8 +23,14 @@ namespace Dranetia.Phoenix.UI.Tucson.Tests
             var decoder = StandInDecoder.At(IPAddress.Parse(FtpService.LogAddress));
             // The rig's local decoder is not among Config.Decoders: only the enhanced decoder's log is fetched.
             var rig = await VideoRig.StartAsync(FtpService.LogAddress);
+            string[] kept;
             try
             {
+                // A download that fails (here: no destination folder) is reported and leaves the log on the decoder.
+                await Assert.ThrowsAnyAsync<Exception>(() => new DecoderLogsForSupport(rig.Config).GetLogsFromDecoders(Path.Combine(destination, "missing")));
+                kept = Directory.GetFiles(decoder.Folder, "*.gz");
+                Assert.Single(kept);
+
                 await new DecoderLogsForSupport(rig.Config).GetLogsFromDecoders(destination);
             }
             finally
@@ -43,7 +49,7 @@ namespace Dranetia.Phoenix.UI.Tucson.Tests
             {
                 Assert.Contains(decoder.Syslog.First(l => l.Contains("FTP password changed")), log);
             }
-            Assert.Empty(Directory.GetFiles(decoder.Folder, "*.gz"));
+            Assert.Equal(kept, Directory.GetFiles(decoder.Folder, "*.gz"));
         }
     }
 }

@@ -178,12 +178,11 @@ namespace Dranetia.Phoenix.UI.Tucson.Tests
         {
             if (_factory != null)
             {
-                // Stop leaves the enhanced decoders' task loops and the factory's NTP registration: end them here.
+                // Stop leaves the factory's NTP registration: end it here.
                 if (!_stopped)
                 {
                     _server.Stop();
                 }
-                _config.Decoders.Values.ToList().ForEach(d => d.Dispose());
                 Messenger.Default.Unregister(_factory);
             }
             File.Delete(_path);

@@ -27,6 +27,7 @@ namespace Dranetia.Phoenix.UI.Tucson.Tests
         [InlineData("4.2.1.99", "4.2.1.100")] // four-part versions by number
         [InlineData("9.9.9.9", "1.0.0-1")] // four-part before SemVer
         [InlineData("4.3.0-7-beta", "4.3.0-7")] // tagged before untagged
+        [InlineData("4.3.1-1-beta", "4.3.0-7")] // tagged before untagged, whatever the version
         [InlineData("4.3.0-9", "4.3.0-10")] // revisions in numeric order
         public void Versions_Order(string lower, string higher)
         {
@@ -49,7 +50,7 @@ namespace Dranetia.Phoenix.UI.Tucson.Tests
         {
             var decoder = StandInDecoder.At(IPAddress.Parse(FtpService.UpdateAddress));
             Assert.True(new TombstoneVersion(decoder.Version).CompareTo(new TombstoneVersion("4.3.0.1")) < 0);
-            // CR LF and every byte value: the upload uses ASCII mode and must keep the bytes.
+            // CR LF and every byte value: the upload must keep the bytes.
             var content = new byte[] { 13, 10 }.Concat(Enumerable.Range(0, 256).Select(i => (byte)i)).ToArray();
 
             await WithFirmware(FtpService.UpdateAddress, new[] { "fw_4.3.0.1.tgz" }, content, added =>

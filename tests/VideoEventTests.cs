@@ -132,8 +132,11 @@ namespace Dranetia.Phoenix.UI.Tucson.Tests
 
             var expected = FirstFrame.Concat(playerStopped ? FirstFrame : new[] { "Error EndOfStream" }).ToArray();
             await Eventually(() => _receiver.Calls.Count == expected.Length, 4000);
+            var restarted = OnDecoder(_rig.Local, 1).PlayState;
             await Task.Delay(playerStopped ? 2500 : 100);
             Assert.Equal(expected, _receiver.Calls);
+            // Once the video plays again, it is not played again.
+            Assert.Same(restarted, OnDecoder(_rig.Local, 1).PlayState);
         }
 
         [Fact]

@@ -176,9 +176,13 @@ namespace Dranetia.Phoenix.UI.Tucson.Controls
                         UnhookUpLayerEvents();
                     }
 
-                    // The video window handle is set before any layer events are subscribed.
+                    // The video window handle is set before any layer events are subscribed. Another
+                    // call may have hooked up, or the panel unloaded, while this one waited.
                     VideoWindowHandle = await Layer.UnderlayProcessStarted;
-                    HookUpLayerEvents();
+                    if (_hookedUpLayer == null && IsLoaded && Layer != null)
+                    {
+                        HookUpLayerEvents();
+                    }
                 }
                 else
                 {

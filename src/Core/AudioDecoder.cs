@@ -118,15 +118,15 @@ namespace Dranetia.Phoenix.UI.Tucson.Core
                     }
                 }
 
-                // With no handles on the decoder the known list is left as it is.
+                // Cleared before the deletes, so a failed delete, or audio the decoder no longer
+                // has, still leaves no model that restore would add back.
+                _knownAudio.Clear();
+
+                // With no handles on the decoder there is nothing to delete.
                 if (audioStatus.HandleList.Count <= 0)
                 {
                     return;
                 }
-
-                // Cleared before the deletes, so a failed delete still leaves no model that
-                // restore would add back.
-                _knownAudio.Clear();
 
                 foreach (var handle in audioStatus.HandleList)
                 {
@@ -244,12 +244,8 @@ namespace Dranetia.Phoenix.UI.Tucson.Core
 
         internal AudioModel GetAudioModelByHandle(uint handle)
         {
-            // When no model has the handle, Key falls back to 0, so the lookup finds the model
-            // stored under id 0 if there is one. The event handler treats Id 0 as unknown for this
-            // reason.
-            var key = _knownAudio.FirstOrDefault(kvp => kvp.Value.Handle == handle).Key;
-            _knownAudio.TryGetValue(key, out var model);
-            return model;
+            // Null when no model has the handle.
+            return _knownAudio.Values.FirstOrDefault(model => model.Handle == handle);
         }
 
         protected virtual void AudioAddCore(AudioModel model, PlayParameter playParameter)

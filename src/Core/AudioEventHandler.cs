@@ -75,9 +75,7 @@ namespace Dranetia.Phoenix.UI.Tucson.Core
             else
             {
                 AudioModel audioModelByHandle = this.Decoder.GetAudioModelByHandle(handle);
-                // Id 0 is treated as unknown because the handle lookup falls back to key 0 when no
-                // model matches.
-                if (audioModelByHandle != null && audioModelByHandle.Id != 0)
+                if (audioModelByHandle != null)
                 {
                     this.Logger.Debug(string.Format("Received {0} for audio stream {1}. msg={2}.", error, audioModelByHandle.Id, message));
                     // Marked not playing before recovery, so the state is right while the delete

@@ -1169,14 +1169,11 @@ namespace Dranetia.Phoenix.UI.Tucson.Core
         }
 
         /// <summary>
-        /// If no handle matches, the default key 0 is looked up, so a video with id 0 would be
-        /// returned for any unknown handle.
+        /// Null when no video has the handle.
         /// </summary>
         public VideoInfo GetVideoInfoByHandle(uint handle)
         {
-            var info = _videoMap.FirstOrDefault(c => c.Value.Handle == handle).Key;
-            _videoMap.TryGetValue(info, out var result);
-            return result;
+            return _videoMap.Values.FirstOrDefault(c => c.Handle == handle);
         }
 
         public virtual async Task UpdateVideoDetail(int videoId, CancellationToken cancellationToken)
@@ -1700,12 +1697,13 @@ namespace Dranetia.Phoenix.UI.Tucson.Core
                 try
                 {
                     // An add that races with CompleteAdding throws InvalidOperationException. The
-                    // returned DecoderTask is then never run, so anything awaiting it will not
-                    // complete.
+                    // DecoderTask is then never run, so the request completes at once as after
+                    // Dispose.
                     _pendingTasks.Add(new StrongBox<DecoderTask>(actionTask));
                 }
                 catch (InvalidOperationException)
                 {
+                    return Task.FromResult(true);
                 }
 
                 return actionTask;

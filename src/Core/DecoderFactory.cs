@@ -192,17 +192,21 @@ namespace Dranetia.Phoenix.UI.Tucson.Core
             {
                 Log.Error("Could not lock decoder", e);
                 decoder.Dispose();
+                TucsonApi.RemoveTombstone(tombstoneInterface);
+                _videoEventSubscriberFactory.Remove(decoder);
                 throw;
             }
-            catch (DecoderException e)
+            catch (Exception e)
             {
                 Log.Error("Problem connecting to decoder", e);
                 decoder.Dispose();
+                TucsonApi.RemoveTombstone(tombstoneInterface);
+                _videoEventSubscriberFactory.Remove(decoder);
                 throw;
             }
                         
-            // Only a fully set-up decoder is stored; on any DecoderException it is disposed and
-            // never reaches Configuration.
+            // Only a fully set-up decoder is stored; on any exception it is disposed, with its
+            // tombstone and subscriber removed, and never reaches Configuration.
             Configuration.Add(decoder);
             return decoder;
         }
@@ -433,6 +437,8 @@ namespace Dranetia.Phoenix.UI.Tucson.Core
                 decoder.Error -= DecoderError;
                 Configuration.Decoders.Remove(decoder.Monitor.Id);
                 decoder.Dispose();
+                TucsonApi.RemoveTombstone(decoder.GetTombstoneInterface());
+                _videoEventSubscriberFactory.Remove(decoder);
             }
 
             Messenger.Default.Send(new DecoderErrorMessage($"An error occured on decoder {e.DecoderId}.", e.ErrorMessage));
@@ -498,6 +504,10 @@ namespace Dranetia.Phoenix.UI.Tucson.Core
             // longer be reached.
             RemoveAllStreamsAndGraphics();
             TucsonApi.Destruct();
+            foreach (Decoder decoder in Configuration.Decoders.Values)
+            {
+                decoder.Dispose();
+            }
             Configuration.LocalDecoder?.Dispose();
             Configuration.AudioDecoder?.Dispose();
             Configuration.ExportDecoder?.Dispose();

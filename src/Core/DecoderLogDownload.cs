@@ -49,15 +49,14 @@ namespace Dranetia.Phoenix.UI.Tucson.Core
             // destination folder. A second download for the same address overwrites it.
             string localFile = $"{localDestinationPath}\\{host}.log.gz";
 
-            // Download swallows its own errors, so the delete below runs even when the copy
-            // failed.
+            // A failed download throws, so the log is only deleted from the decoder once copied.
             Download(host, remoteFilename, localFile);
             delete(host, remoteFilename);
         }
 
         /// <summary>
         /// Copies the remote file to localFile in 2048-byte chunks. Any failure is logged at debug
-        /// level and not rethrown, so callers cannot tell a failed copy from a successful one.
+        /// level and rethrown.
         /// </summary>
         public void Download(string host, string remoteFile, string localFile)
         {
@@ -99,6 +98,7 @@ namespace Dranetia.Phoenix.UI.Tucson.Core
             catch (Exception ex)
             {
                 Log.DebugException(ex);
+                throw;
             }
             finally
             {

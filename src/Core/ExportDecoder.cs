@@ -89,14 +89,14 @@ namespace Dranetia.Phoenix.UI.Tucson.Core
         /// <inheritdoc />
         public void OnVxdFileIOError(uint handle, FileIOError error)
         {
-            if (!this.OwnsHandle(handle))
+            if (!this.OwnsHandle(handle) || !this._handles.TryGetValue(handle, out var receiver))
             {
                 return;
             }
 
             // Codes not listed below fall back to the generic write-error message, so every file
             // error reaches the receiver with some text.
-            this._handles[handle].OnError(translateError(error.ErrorCode));
+            receiver.OnError(translateError(error.ErrorCode));
 
             string translateError(libTucson.utils.FILEIO_ERROR_CODE errorCode)
             {
@@ -121,12 +121,10 @@ namespace Dranetia.Phoenix.UI.Tucson.Core
         /// <inheritdoc />
         public void OnVideoEvent(libTucson.utils.VideoEvent eventType, uint handle)
         {
-            if (!this.OwnsHandle(handle))
+            if (!this.OwnsHandle(handle) || !this._handles.TryGetValue(handle, out var imp))
             {
                 return;
             }
-
-            var imp = this._handles[handle];
 
             // Only Out and EndOfStream are forwarded. Any other video event for an owned handle is
             // dropped.
@@ -195,12 +193,12 @@ namespace Dranetia.Phoenix.UI.Tucson.Core
 
         private void SendErrorToReceiver(uint handle, string userFriendlyErrorMessage)
         {
-            if (!this.OwnsHandle(handle))
+            if (!this.OwnsHandle(handle) || !this._handles.TryGetValue(handle, out var receiver))
             {
                 return;
             }
 
-            this._handles[handle].OnError(userFriendlyErrorMessage);
+            receiver.OnError(userFriendlyErrorMessage);
         }
     }
 }

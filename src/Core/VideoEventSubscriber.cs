@@ -219,11 +219,11 @@ namespace Dranetia.Phoenix.UI.Tucson.Core
             await Task.Delay(250);
 
             // There are at most four play attempts, 500 ms apart, so about 2.25 seconds in total.
-            // The loop stops early once recovery is marked Unrecoverable. A failed VideoPlay is
-            // only logged so that the remaining attempts still run.
+            // The loop stops early once a video-out has come or recovery is marked Unrecoverable.
+            // A failed VideoPlay is only logged so that the remaining attempts still run.
             for (int i = 0; i < 4; ++i)
             {
-                if (info.RecoveryData.StreamRecoveryState == StreamRecoveryState.Unrecoverable)
+                if (info.IsPlaying || info.RecoveryData.StreamRecoveryState == StreamRecoveryState.Unrecoverable)
                 {
                     break;
                 }

@@ -43,8 +43,10 @@ namespace Dranetia.Phoenix.UI.Tucson.Transport
                 Log.Debug("Connecting to local and enhanced decoders completed.");
 
             }
-            catch (Exception)
+            catch (Exception) when (connectionTask.Exception != null)
             {
+                // A cancelled connection with no failure has no Exception; its cancellation goes
+                // on to the caller as it is.
                 Log.WarnException(connectionTask.Exception);
                 // Rethrows the AggregateException holding every decoder failure, not only the
                 // first one that await surfaced, so callers see all failed hosts.

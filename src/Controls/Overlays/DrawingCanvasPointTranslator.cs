@@ -46,12 +46,18 @@ namespace Dranetia.Phoenix.UI.Tucson.Controls.Overlays
 
         public System.Drawing.Point TranslateUpperLeft(System.Windows.Point upperLeft, System.Windows.Point bottomRight)
         {
-            return _rotationTranslator.ApplyUpperLeft(_videoViewLocation, _videoViewSize, upperLeft, bottomRight);
+            lock (_lock)
+            {
+                return _rotationTranslator.ApplyUpperLeft(_videoViewLocation, _videoViewSize, upperLeft, bottomRight);
+            }
         }
 
         public System.Drawing.Point TranslateBottomRight(System.Windows.Point upperLeft, System.Windows.Point bottomRight)
         {
-            return _rotationTranslator.ApplyBottomRight(_videoViewLocation, _videoViewSize, upperLeft, bottomRight);
+            lock (_lock)
+            {
+                return _rotationTranslator.ApplyBottomRight(_videoViewLocation, _videoViewSize, upperLeft, bottomRight);
+            }
         }
 
         public void Update(Size size)

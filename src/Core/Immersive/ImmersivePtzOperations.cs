@@ -291,7 +291,11 @@ namespace Dranetia.Phoenix.UI.Tucson.Core.Immersive
         {
             var output = await base.SetAbsoluteCoords(x, y, z, subCell);
 
-            NotifyOfPotentialCoordinatesChange();
+            // A refused position moved nothing, so the stored coordinates are kept.
+            if (output)
+            {
+                NotifyOfPotentialCoordinatesChange();
+            }
 
             return output;
         }

@@ -195,7 +195,7 @@ namespace Dranetia.Phoenix.UI.Tucson.Core.Update
                         ftpClient = WebRequest.Create(uri) as FtpWebRequest;
                         ftpClient.Method = "STOR";
                         ftpClient.EnableSsl = decoder.UsesFtps;
-                        ftpClient.UseBinary = false;
+                        ftpClient.UseBinary = true;
                         ftpClient.UsePassive = false;
                         ftpClient.KeepAlive = false;
                         ftpClient.Credentials = new NetworkCredential("phoenix", decoder.GetFtpPassword());

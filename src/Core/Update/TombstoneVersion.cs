@@ -31,9 +31,9 @@ namespace Dranetia.Phoenix.UI.Tucson.Core.Update
                 ThrowInvalidVersion();
             }
 
-            // Only a SemVer version rebuilt with a text tag keeps a "-" in its Prerelease. Tagged
+            // Only a SemVer version rebuilt with a text tag has a Prerelease (the tag). Tagged
             // builds sort before untagged builds.
-            HasPreReleaseTag = NewSchemeVersion.Match(() => false, v => v.Prerelease.Contains("-"));
+            HasPreReleaseTag = NewSchemeVersion.Match(() => false, v => !v.Prerelease.IsNullOrEmpty());
         }
 
         private string RawVersion { get; }
