@@ -191,17 +191,13 @@ namespace Dranetia.Phoenix.UI.Tucson.Core
             catch (DecoderLockException e)
             {
                 Log.Error("Could not lock decoder", e);
-                decoder.Dispose();
-                TucsonApi.RemoveTombstone(tombstoneInterface);
-                _videoEventSubscriberFactory.Remove(decoder);
+                ReleaseDecoder(decoder, tombstoneInterface);
                 throw;
             }
             catch (Exception e)
             {
                 Log.Error("Problem connecting to decoder", e);
-                decoder.Dispose();
-                TucsonApi.RemoveTombstone(tombstoneInterface);
-                _videoEventSubscriberFactory.Remove(decoder);
+                ReleaseDecoder(decoder, tombstoneInterface);
                 throw;
             }
                         
@@ -334,6 +330,14 @@ namespace Dranetia.Phoenix.UI.Tucson.Core
             // Removed from Configuration before disposal so no other code picks up a disposed
             // decoder.
             Configuration.Decoders.Remove(monitorId);
+            ReleaseDecoder(decoder, tombstone);
+        }
+
+        /// <summary>
+        /// Disposes the decoder and removes its tombstone from the API and its subscriber.
+        /// </summary>
+        private void ReleaseDecoder(Decoder decoder, TombstoneInterface tombstone)
+        {
             decoder.Dispose();
             TucsonApi.RemoveTombstone(tombstone);
             // Throws if no subscriber was registered for this decoder.
@@ -436,9 +440,7 @@ namespace Dranetia.Phoenix.UI.Tucson.Core
                 // dispose it twice.
                 decoder.Error -= DecoderError;
                 Configuration.Decoders.Remove(decoder.Monitor.Id);
-                decoder.Dispose();
-                TucsonApi.RemoveTombstone(decoder.GetTombstoneInterface());
-                _videoEventSubscriberFactory.Remove(decoder);
+                ReleaseDecoder(decoder, decoder.GetTombstoneInterface());
             }
 
             Messenger.Default.Send(new DecoderErrorMessage($"An error occured on decoder {e.DecoderId}.", e.ErrorMessage));
