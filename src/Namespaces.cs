@@ -1,4 +1,4 @@
-// Namespaces that first-commit files import (or alias) but that hold none of the module's types.
+// Namespaces that the module's files import (or alias) but that hold none of its types.
 namespace Dranetia.Phoenix.UI.Tucson.Core.Processes { }
 namespace Dranetia.Phoenix.UI.Tucson.Core.Constants.Processes { }
 namespace Dranetia.Phoenix.UI.Tucson.Core.Messages.VxDMessages { }

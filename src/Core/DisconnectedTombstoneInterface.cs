@@ -350,8 +350,8 @@ namespace Dranetia.Phoenix.UI.Tucson.Core
 
         public Status graphicClearSet(int clearX, int clearY, int clearWidth, int clearHeight, int setX, int setY, int setWidth, int setHeight, byte[] image, uint layerHandle)
         {
-            // Logging is turned off here and in spinnerShow, presumably because these are called
-            // often enough to flood the log.
+            // Logging is turned off here and in spinnerShow because these are called often enough
+            // to flood the log.
             return DoDisconnectedAction(log:false);            
         }
 

@@ -13,8 +13,8 @@ using Dranetia.Phoenix.UI.Tucson.Core;
 namespace Dranetia.Phoenix.UI.Tucson.Transport
 {
     /// <summary>
-    /// Contract for driving one video player through its video engine. The file's own comments set
-    /// the order: link a display with SetImageable before Play or Queue. Each operation returns a
+    /// Contract for driving one video player through its video engine. Link a display with
+    /// SetImageable before Play or Queue. Each operation returns a
     /// Task, so callers should await it before issuing a step that depends on its outcome.
     /// DisposeAsync shuts the player down and releases its resources, so no further calls should
     /// follow it.
@@ -245,9 +245,7 @@ namespace Dranetia.Phoenix.UI.Tucson.Transport
 
         /// <summary>
         /// Each nullable flag sets one category of ONVIF analytics overlay: active overlays,
-        /// bounding boxes, detection zones, counting lines or counting line counts. Because the
-        /// flags are nullable, a null presumably means "no change" for that category, though the
-        /// contract itself does not say so.
+        /// bounding boxes, detection zones, counting lines or counting line counts.
         /// </summary>
         Task ConfigureOnvifAnalyticsOverlays(bool? showActiveOverlays, bool? showBoundingBoxes, bool? showDetectionZones, bool? showCountingLines, bool? showCountingLineCounts);
     }

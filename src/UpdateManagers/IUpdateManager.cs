@@ -11,9 +11,7 @@ namespace Dranetia.Phoenix.UI.Tucson.UpdateManagers
     public interface IUpdateManager<T>
     {
         /// <summary>
-        /// Asks for fresh state information for the given item, such as a camera or a map. The
-        /// MvvmLight messaging import suggests the result may be published as a message rather than
-        /// returned, since the Task carries no value.
+        /// Asks for fresh state information for the given item, such as a camera or a map.
         /// </summary>
         Task Update(T source);
     }
