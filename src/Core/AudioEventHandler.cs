@@ -31,7 +31,7 @@ namespace Dranetia.Phoenix.UI.Tucson.Core
             this._delayedRecoveryManager = new DelayedRecoveryManager(AudioEventHandler.RECOVERY_DELAY, scheduler, logger);
             // The loop for unknown errors runs for the handler's lifetime and stops when Dispose
             // cancels the token.
-            Task.Run(new Func<Task>(this.UnknownErrorLoop), this._unkownErrorLoopCancellationTokenSource.Token);
+            Task.Run(new Func<Task>(this.UnknownErrorLoop), this._unknownErrorLoopCancellationTokenSource.Token);
         }
 
         public AudioDecoder Decoder { get; }
@@ -109,7 +109,7 @@ namespace Dranetia.Phoenix.UI.Tucson.Core
         private async Task UnknownErrorLoop()
         {
             // Blocks until an error is queued, and ends when the token is cancelled.
-            foreach (UnknownStreamError unknownAudioError in this._unknownAudioErrors.GetConsumingEnumerable(this._unkownErrorLoopCancellationTokenSource.Token))
+            foreach (UnknownStreamError unknownAudioError in this._unknownAudioErrors.GetConsumingEnumerable(this._unknownErrorLoopCancellationTokenSource.Token))
             {
                 // Polls every 2 seconds. An error older than 30 seconds is dropped without being
                 // handled.
@@ -132,11 +132,11 @@ namespace Dranetia.Phoenix.UI.Tucson.Core
 
         public void Dispose()
         {
-            this._unkownErrorLoopCancellationTokenSource.Cancel();
+            this._unknownErrorLoopCancellationTokenSource.Cancel();
         }
 
         private readonly BlockingCollection<UnknownStreamError> _unknownAudioErrors = new BlockingCollection<UnknownStreamError>();
-        private readonly CancellationTokenSource _unkownErrorLoopCancellationTokenSource = new CancellationTokenSource();
+        private readonly CancellationTokenSource _unknownErrorLoopCancellationTokenSource = new CancellationTokenSource();
         private readonly DelayedRecoveryManager _delayedRecoveryManager;
         private readonly IClock _clock;
         private static readonly TimeSpan RECOVERY_DELAY = TimeSpan.FromSeconds(1.0);

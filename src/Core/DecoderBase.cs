@@ -1453,7 +1453,7 @@ namespace Dranetia.Phoenix.UI.Tucson.Core
             // is not cancelled.
             if (!status.IsSuccess())
             {
-                return CreateUnsuccsessfulVideoElementControlResponse(request, $"Failed to execute the send command because {status}.");
+                return CreateUnsuccessfulVideoElementControlResponse(request, $"Failed to execute the send command because {status}.");
             }
 
             try
@@ -1467,11 +1467,11 @@ namespace Dranetia.Phoenix.UI.Tucson.Core
                 _videoElementDataManager.OnTimeout(request.Id);
 
                 Logger.Debug("Timeout waiting for " + request.Id);
-                return CreateUnsuccsessfulVideoElementControlResponse(request, "Request " + request.Id + " timeout.");
+                return CreateUnsuccessfulVideoElementControlResponse(request, "Request " + request.Id + " timeout.");
             }
         }
 
-        private static Response CreateUnsuccsessfulVideoElementControlResponse(Request request, string message)
+        private static Response CreateUnsuccessfulVideoElementControlResponse(Request request, string message)
         {
             var failedResult = ActionResult.CreateBuilder().SetSuccess(false)
                 .SetMessage(message).Build();
