@@ -131,9 +131,8 @@ namespace Dranetia.Phoenix.UI.Tucson.Controls
             // origin; e.g. origin (100, 50) and bounds at (10, 5) give a top-left of (110, 55).
             windowOrigin.Offset(bounds.X, bounds.Y);
 
-            // This is the opposite corner of the rectangle, not a size.
-            Point widthHeight = new Point(windowOrigin.X + bounds.Width, windowOrigin.Y + bounds.Height);
-            return new Rect(windowOrigin, widthHeight);
+            Point bottomRight = new Point(windowOrigin.X + bounds.Width, windowOrigin.Y + bounds.Height);
+            return new Rect(windowOrigin, bottomRight);
         }
 
         private static void OnCropBoundsChanged(DependencyObject d, DependencyPropertyChangedEventArgs e)

@@ -261,11 +261,11 @@ namespace Dranetia.Phoenix.UI.Tucson.Core
             }
 
             // The flag passed is true for HLS streams or for non-live playback.
-            var live = model.Protocol == Interfaces.Streaming.ProtocolType.Hls || !playParameter.IsLive();
+            var forceTcp = model.Protocol == Interfaces.Streaming.ProtocolType.Hls || !playParameter.IsLive();
             // A copy is stored so later changes made by the caller do not alter what recovery
             // replays.
             model.LastPlayParameter = playParameter.MakeCopy();
-            model.Handle = _tombstoneAudioInterface.AudioAdd(model.Uri, playParameter.ConvertToPlayState(), live);
+            model.Handle = _tombstoneAudioInterface.AudioAdd(model.Uri, playParameter.ConvertToPlayState(), forceTcp);
             // The model is only added when missing, so an existing entry for the same id is kept.
             if (!_knownAudio.ContainsKey(model.Id))
             {

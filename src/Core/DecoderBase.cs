@@ -276,8 +276,8 @@ namespace Dranetia.Phoenix.UI.Tucson.Core
             {
                 // Entries in the same region are excluded from the count, so a tile that replaces
                 // itself in place does not count against its own slot.
-                var currentAllframeRewindStream = _videoMap.Sum(item => item.Value.Region != info.Region && item.Value.EnableAllFrameRewind ? 1 : 0);
-                shouldEnableAllFrameRewind = currentAllframeRewindStream < MAX_ALL_FRAME_REWIND_STREAMS;
+                var allFrameRewindStreamCount = _videoMap.Sum(item => item.Value.Region != info.Region && item.Value.EnableAllFrameRewind ? 1 : 0);
+                shouldEnableAllFrameRewind = allFrameRewindStreamCount < MAX_ALL_FRAME_REWIND_STREAMS;
             }
 
             return shouldEnableAllFrameRewind;
@@ -1425,7 +1425,7 @@ namespace Dranetia.Phoenix.UI.Tucson.Core
                 }
 
                 return getStatusResult;
-            }).ContinueWith(ts => tombstoneStatus);
+            }).ContinueWith(t => tombstoneStatus);
         }
 
         public async Task<Response> VideoElementControl(int videoId, Request request)
@@ -1635,11 +1635,11 @@ namespace Dranetia.Phoenix.UI.Tucson.Core
 
             // Handles still 0 from unfinished or failed adds are counted only in the log.
             var knownHandles = _videoMap.Select(kvp => kvp.Value.Handle).ToList();
-            var pairs = _videoMap.OrderBy(p => p.Value.Handle).Select(p => GetIDString(p.Value)).ToList();
-            var zeroHandle = _videoMap.Count(kvp => kvp.Value.Handle == 0);
+            var knownIds = _videoMap.OrderBy(p => p.Value.Handle).Select(p => GetIDString(p.Value)).ToList();
+            var zeroHandleCount = _videoMap.Count(kvp => kvp.Value.Handle == 0);
 
-            Logger.Debug($"Ops Center knows about {string.Join(",", pairs)} and CfgMgr knows about {string.Join(",", tombstoneStatus.VideoHandleList)}. " +
-                         $"Number with no handle (Handle=0): {zeroHandle}");
+            Logger.Debug($"Ops Center knows about {string.Join(",", knownIds)} and CfgMgr knows about {string.Join(",", tombstoneStatus.VideoHandleList)}. " +
+                         $"Number with no handle (Handle=0): {zeroHandleCount}");
             // Decoder handles the map does not know about are deleted. The first failure status is
             // overwritten by later ones, so the last failure is returned.
             foreach(var id in tombstoneStatus.VideoHandleList.Except(knownHandles))
@@ -1861,7 +1861,7 @@ namespace Dranetia.Phoenix.UI.Tucson.Core
         /// longer than the threshold. Otherwise only names not starting with "gcs_" are logged,
         /// unless the LogGraphicClearSetCalls setting is on.
         /// </summary>
-        private bool ShouldTaskBeLogged(DecoderTask value, Status result, Stopwatch resultTimer)
+        private bool ShouldTaskBeLogged(DecoderTask task, Status result, Stopwatch resultTimer)
         {
             if (result != Status.SUCCESS)
             {
@@ -1873,14 +1873,14 @@ namespace Dranetia.Phoenix.UI.Tucson.Core
                 return true;
             }
 
-            if (value.Age > MIN_DELAY_THRESHOLD)
+            if (task.Age > MIN_DELAY_THRESHOLD)
             {
                 return true;
             }
 
             // Example: a successful "gcs_" task that ran in 50 ms after waiting 100 ms is skipped
             // while the setting is off.
-            return !value.Name.StartsWith("gcs_") || Settings.Default.LogGraphicClearSetCalls;
+            return !task.Name.StartsWith("gcs_") || Settings.Default.LogGraphicClearSetCalls;
         }
 
         protected string GetIDString(VideoInfo info)

@@ -306,10 +306,10 @@ namespace Dranetia.Phoenix.UI.Tucson.Core
 
             Log.Info($"Removing enhanced decoder for monitor with ID={config.Monitor.Id}.");
 
-            bool isConnected = Configuration.Decoders.TryGetValue(config.Monitor.Id, out Decoder decoder);
-            Log.Info($"Was enhanced decoder found for monitor with ID={config.Monitor.Id}?  {isConnected}");
+            bool found = Configuration.Decoders.TryGetValue(config.Monitor.Id, out Decoder decoder);
+            Log.Info($"Was enhanced decoder found for monitor with ID={config.Monitor.Id}?  {found}");
 
-            if (isConnected)
+            if (found)
             {
                 await RemoveDecoder(decoder, disconnectDesktop);
             }

@@ -121,7 +121,7 @@ namespace Dranetia.Phoenix.UI.Tucson.Core
         /// <inheritdoc />
         public void OnVideoEvent(libTucson.utils.VideoEvent eventType, uint handle)
         {
-            if (!this.OwnsHandle(handle) || !this._handles.TryGetValue(handle, out var imp))
+            if (!this.OwnsHandle(handle) || !this._handles.TryGetValue(handle, out var receiver))
             {
                 return;
             }
@@ -131,10 +131,10 @@ namespace Dranetia.Phoenix.UI.Tucson.Core
             switch (eventType)
             {
                 case libTucson.utils.VideoEvent.Out:
-                    imp.OnOut();
+                    receiver.OnOut();
                     break;
                 case libTucson.utils.VideoEvent.EndOfStream:
-                    imp.OnEndOfStream();
+                    receiver.OnEndOfStream();
                     break;
             }
         }

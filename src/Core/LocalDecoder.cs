@@ -71,8 +71,8 @@ namespace Dranetia.Phoenix.UI.Tucson.Core
                // argument; the working directory makes the bare file name resolve.
                var sysArgs = $"/c {Path.GetFileName(SysPath)} {sysPort}"; 
 
-               var tempPath = Path.Combine(Common.Constants.CommonDirectories.CommonAppDataFolder, "Logs");
-               var dbgArgs = "-g -l " + tempPath;
+               var logsPath = Path.Combine(Common.Constants.CommonDirectories.CommonAppDataFolder, "Logs");
+               var dbgArgs = "-g -l " + logsPath;
                StartLocalDecoderProcess(DbgPath, dbgArgs);
                StartLocalDecoderProcess(GetCmdPath(), sysArgs);
             }

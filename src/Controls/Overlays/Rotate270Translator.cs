@@ -25,13 +25,13 @@ namespace Dranetia.Phoenix.UI.Tucson.Controls.Overlays
 
         public Point ApplyBottomRight(Point viewOffset, Size viewSize, System.Windows.Point upperLeft, System.Windows.Point bottomRight)
         {
-            double upperLeftY = upperLeft.X;
+            double upperLeftX = upperLeft.X;
             double bottomRightY = bottomRight.Y;
 
             return new Point
             {
                 X = TranslateX(viewSize, viewOffset, bottomRightY),
-                Y = TranslateY(viewSize, viewOffset, upperLeftY)
+                Y = TranslateY(viewSize, viewOffset, upperLeftX)
             };
         }
 

@@ -280,9 +280,9 @@ namespace Dranetia.Phoenix.UI.Tucson.Core.Immersive
             NotifyOfPotentialCoordinatesChange();
         }
 
-        public override async Task Drag(Point @from, Point to, bool slide)
+        public override async Task Drag(Point from, Point to, bool slide)
         {
-            await base.Drag(@from, to, slide);
+            await base.Drag(from, to, slide);
 
             NotifyOfPotentialCoordinatesChange();
         }

@@ -72,15 +72,15 @@ namespace Dranetia.Phoenix.UI.Tucson.Core.Immersive
                 return;
             }
 
-            ImmersivePtzOperations controller;
-            if (!_operationsMap.TryGetValue(source, out controller))
+            ImmersivePtzOperations operations;
+            if (!_operationsMap.TryGetValue(source, out operations))
             {
                 Log.WarnFormat1("Couldn't find ImmersivePtzOperations for {0}.", source.Id);
                 return;
             }
 
             // Replays the saved state onto the controller each time it is added again.
-            await controller.RestoreState();
+            await operations.RestoreState();
         }
 
         private void TucsonController_Disposing(object sender, EventArgs e)
@@ -89,12 +89,12 @@ namespace Dranetia.Phoenix.UI.Tucson.Core.Immersive
 
             source.Added -= TucsonController_Added;
 
-            ImmersivePtzOperations controller;
+            ImmersivePtzOperations operations;
             // Disposing an instance removes it from the map, so a later Get for the same
             // controller builds a fresh one.
-            if (_operationsMap.TryRemove(source, out controller))
+            if (_operationsMap.TryRemove(source, out operations))
             {
-                controller.Dispose();
+                operations.Dispose();
             }
             else
             {

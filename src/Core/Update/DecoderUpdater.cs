@@ -142,11 +142,11 @@ namespace Dranetia.Phoenix.UI.Tucson.Core.Update
 
         private FtpWebRequest BuildMakeDirectoryRequest(Decoder decoder, Uri link)
         {
-            var ftpFolder = WebRequest.Create(link) as FtpWebRequest;
-            ftpFolder.EnableSsl = decoder.UsesFtps;
-            ftpFolder.Method = "MKD";
-            ftpFolder.Credentials = new NetworkCredential("phoenix", decoder.GetFtpPassword());
-            return ftpFolder;
+            var request = WebRequest.Create(link) as FtpWebRequest;
+            request.EnableSsl = decoder.UsesFtps;
+            request.Method = "MKD";
+            request.Credentials = new NetworkCredential("phoenix", decoder.GetFtpPassword());
+            return request;
         }
 
         private async Task UploadFirmware(Decoder decoder, IList<FirmwareInfo> firmwareInfo)

@@ -36,16 +36,16 @@ namespace Dranetia.Phoenix.UI.Tucson.Core.Update
 
         public string Extension { get; }
 
-        private static TombstoneVersion ParseVersion(string filePath)
+        private static TombstoneVersion ParseVersion(string fileName)
         {
-            if (string.IsNullOrEmpty(filePath))
+            if (string.IsNullOrEmpty(fileName))
             {
                 return null;
             }
 
             // Empty parts are dropped, so repeated underscores do not shift the index; only
             // element 1 is used.
-            var splitVersion = filePath.Split(new char[]{ '_' }, StringSplitOptions.RemoveEmptyEntries);
+            var splitVersion = fileName.Split(new char[]{ '_' }, StringSplitOptions.RemoveEmptyEntries);
             if (splitVersion != null && splitVersion.Length < 2)
             {
                 return null;
