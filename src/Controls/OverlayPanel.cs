@@ -125,7 +125,7 @@ namespace Dranetia.Phoenix.UI.Tucson.Controls
         /// </summary>
         Rect IRasterizable.GetBounds()
         {
-            Rect bounds = VisualTreeHelper.GetDescendantBounds(((IRasterizable)this).Visual);
+            Rect bounds = VisualTreeHelper.GetDescendantBounds(Visual);
             Point windowOrigin = PointToScreen(new Point(0d, 0d));
             // Descendant bounds are relative to the panel, so they are shifted by its screen
             // origin; e.g. origin (100, 50) and bounds at (10, 5) give a top-left of (110, 55).

@@ -319,17 +319,14 @@ namespace Dranetia.Phoenix.UI.Tucson.Core
 
         protected Task AddTask(Action action, Func<Action, string, NamedTask> taskBuilder, [CallerMemberName] string name = "Unspecified")
         {
-            var task = taskBuilder(action, name);
-
-            return _taskLoop.AddTask(task);
+            return _taskLoop.AddTask(taskBuilder(action, name));
         }
 
         private void TaskLoop_TaskExecuted(object sender, TaskExecutedEventArgs<NamedTask> e)
         {
             var task = e.ExecutedTask;
-            var message = task.Name + " for " + task.RelatedId + " to the audio decoder " +
-                          $"lived {task.Age} took {e.Duration}.";
-            Logger.Debug(message);
+            Logger.Debug(task.Name + " for " + task.RelatedId + " to the audio decoder " +
+                         $"lived {task.Age} took {e.Duration}.");
         }
     }
 }

@@ -31,7 +31,7 @@ namespace Dranetia.Phoenix.UI.Tucson.Core
             this._delayedRecoveryManager = new DelayedRecoveryManager(AudioEventHandler.RECOVERY_DELAY, scheduler, logger);
             // The loop for unknown errors runs for the handler's lifetime and stops when Dispose
             // cancels the token.
-            Task.Run(new Func<Task>(this.UnknownErrorLoop), this._unknownErrorLoopCancellationTokenSource.Token);
+            Task.Run(this.UnknownErrorLoop, this._unknownErrorLoopCancellationTokenSource.Token);
         }
 
         public AudioDecoder Decoder { get; }
@@ -140,7 +140,7 @@ namespace Dranetia.Phoenix.UI.Tucson.Core
         private readonly DelayedRecoveryManager _delayedRecoveryManager;
         private readonly IClock _clock;
         private static readonly TimeSpan RECOVERY_DELAY = TimeSpan.FromSeconds(1.0);
-        private static readonly Duration MAX_UNKNOWN_ERROR_AGE = Duration.FromSeconds(30L);
+        private static readonly Duration MAX_UNKNOWN_ERROR_AGE = Duration.FromSeconds(30);
         private static readonly List<VxdError> STOPPED_PLAYING_ERRORS = new List<VxdError>()
         {
             VxdError.VXD_ERROR_EOF,

@@ -243,8 +243,7 @@ namespace Dranetia.Phoenix.UI.Tucson.Core
             // On failure the handle falls back to the Option default, and AddedToDecoder is still
             // set. RestoreVideo therefore treats the tile as added and re-adds it when its handle
             // is not in the decoder's list.
-            var newHandle = result.NewProcessHandle.ValueOrDefault;
-            info.Handle = newHandle;
+            info.Handle = result.NewProcessHandle.ValueOrDefault;
             info.AddedToDecoder = true;
             // TryAdd is a no-op when the id is already present, which is the normal case because
             // VideoAdd and the delete-add paths keep the same info object in the map.
@@ -355,8 +354,7 @@ namespace Dranetia.Phoenix.UI.Tucson.Core
             var mode = StartUpMode.MODE_NORMAL;
             if (info.Downgraded && parameter.IsLive())
             {
-                var secondary = info.StepDownUri;
-                if (secondary.HasValue())
+                if (info.StepDownUri.HasValue())
                 {
                     mode = StartUpMode.MODE_LOW_FRAMERATE;
                 }
@@ -858,8 +856,7 @@ namespace Dranetia.Phoenix.UI.Tucson.Core
             try
             {
                 Logger.Debug("Delete for " + GetIDString(info) + ".");
-                var status = TombstoneInterface.videoDelete(GetVideoHandle(videoId, remove));
-                return status;
+                return TombstoneInterface.videoDelete(GetVideoHandle(videoId, remove));
             }
             catch (ArgumentException)
             {
@@ -1341,8 +1338,7 @@ namespace Dranetia.Phoenix.UI.Tucson.Core
                 var detail = new VideoDetail(size, frameRate, lastFrameTime, url, transport, multicastGroup, clientPortMin, clientPortMax, encoding, encodingProfile);
                 if (info != null)
                 {
-                    string message = string.Format("{0} Size={1} FPS={2} Time={3}/{4}", GetIDString(info), size, frameRate, detail.LastFrameTime, lastFrameTime);
-                    Logger.Debug(message);
+                    Logger.Debug(string.Format("{0} Size={1} FPS={2} Time={3}/{4}", GetIDString(info), size, frameRate, detail.LastFrameTime, lastFrameTime));
                 }
 
                 return detail;
@@ -1476,10 +1472,8 @@ namespace Dranetia.Phoenix.UI.Tucson.Core
             var failedResult = ActionResult.CreateBuilder().SetSuccess(false)
                 .SetMessage(message).Build();
 
-            var unsuccessfulResponse = Response.CreateBuilder().SetId(request.Id)
+            return Response.CreateBuilder().SetId(request.Id)
                 .SetResult(failedResult).Build();
-
-            return unsuccessfulResponse;
         }
 
         public virtual Task VideoOverlay(int videoId, bool isOverlayVisible, bool useFilledBackground)
@@ -1808,10 +1802,9 @@ namespace Dranetia.Phoenix.UI.Tucson.Core
                     var result = task.Value.Result;
                     if (ShouldTaskBeLogged(task.Value, result, actionTimer))
                     {
-                        var message = task.Value.Name + " for " + (task.Value.RelatedId ?? "N/A") + " " +
-                                      $"lived {task.Value.Age} took {actionTimer.Elapsed} resulted in {result}." +
-                                      $" {_pendingTasks.Count} pending, {_swappableQueue.SwapCounter} swapped.";
-                        Logger.Debug(message);
+                        Logger.Debug(task.Value.Name + " for " + (task.Value.RelatedId ?? "N/A") + " " +
+                                     $"lived {task.Value.Age} took {actionTimer.Elapsed} resulted in {result}." +
+                                     $" {_pendingTasks.Count} pending, {_swappableQueue.SwapCounter} swapped.");
                     }
                 }
                 catch (IOException)
@@ -2091,8 +2084,7 @@ namespace Dranetia.Phoenix.UI.Tucson.Core
             var offset = (current - baseTime) / 2;
             var midpointTime = systemTime + offset;
 
-            var decoderTimeOffset = current - midpointTime;
-            return decoderTimeOffset;
+            return current - midpointTime;
         }
 
         public async Task<Option<VideoCellChange>> VideoGetCellInfo(int videoId)

@@ -427,8 +427,7 @@ namespace Dranetia.Phoenix.UI.Tucson.Core
             // This doesn't report any useful information about what happened, since this call is not connected to a specific decoder.
             Log.DebugFormat1("Decoder error encountered: {0}", errmsg);
 
-            var message = new DecoderErrorMessage("The system encountered a decoder error.", errmsg);
-            Messenger.Default.Send(message);
+            Messenger.Default.Send(new DecoderErrorMessage("The system encountered a decoder error.", errmsg));
         }
 
         private void DecoderError(object sender, DecoderErrorEventArgs e)

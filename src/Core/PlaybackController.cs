@@ -26,15 +26,13 @@ namespace Dranetia.Phoenix.UI.Tucson.Core
       {
          // Records the current clock time as the request time, so the playback position can be
          // worked out from elapsed time later.
-         PlayParameter param = new PlayParameter( speed, time, _clock.Now, DecoderOperation.Playback, 1.0);
-         return Play(param, waitForOut);
+         return Play(new PlayParameter( speed, time, _clock.Now, DecoderOperation.Playback, 1.0), waitForOut);
       }
 
       public Task GoLive()
       {
          // Live playback uses the configured live buffer.
-         var param = PlayParameter.CreateLivePlayParameter(Settings.Default.LiveBuffer);
-         return Play(param);
+         return Play(PlayParameter.CreateLivePlayParameter(Settings.Default.LiveBuffer));
       }
 
       public abstract Task Play(PlayParameter param, bool waitForOut  = false );

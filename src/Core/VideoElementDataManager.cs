@@ -35,8 +35,7 @@ namespace Dranetia.Phoenix.UI.Tucson.Core
          // Malformed bytes are logged and dropped; the pending request stays until its timeout.
          try
          {
-            Response responseAsProtobuf = Response.ParseFrom(responseBytes);
-            OnReceivedResponse(responseAsProtobuf);
+            OnReceivedResponse(Response.ParseFrom(responseBytes));
          }
          catch (Exception e)
          {

@@ -101,8 +101,7 @@ namespace Dranetia.Phoenix.UI.Tucson.Core
             // Event types with no entry in the table are only logged as warnings.
             if (handlerDictionary.TryGetValue(eventType, out value))
             {
-                var eventArgs = new VideoEventArgs<T>(info, eventType, message);
-                value(eventArgs);
+                value(new VideoEventArgs<T>(info, eventType, message));
             }
             else
             {
@@ -269,8 +268,7 @@ namespace Dranetia.Phoenix.UI.Tucson.Core
             {
                 return;
             }
-            StreamError error = StreamError.StreamError;
-            info.MessageReceiver.OnError(new BasicStreamErrorMessage(info, error));
+            info.MessageReceiver.OnError(new BasicStreamErrorMessage(info, StreamError.StreamError));
         }
 
         private void QualitySwitched(VideoEventArgs<VideoEvent> args)
@@ -527,9 +525,8 @@ namespace Dranetia.Phoenix.UI.Tucson.Core
                 return;
             }
 
-            RtspErrorMessage message = new RtspErrorMessage(info, error);
             // Errors are sent without awaiting, so the native callback thread returns immediately.
-            SendErrorToReceiver(message).RunAsync();
+            SendErrorToReceiver(new RtspErrorMessage(info, error)).RunAsync();
         }
 
         void TombstoneEventInterface.OnVxdHttpError(uint handle, HttpError error)
@@ -540,8 +537,7 @@ namespace Dranetia.Phoenix.UI.Tucson.Core
                 return;
             }
 
-            HttpErrorMessage message = new HttpErrorMessage(info, error);
-            SendErrorToReceiver(message).RunAsync();
+            SendErrorToReceiver(new HttpErrorMessage(info, error)).RunAsync();
         }
 
         void TombstoneEventInterface.OnVxdStreamError(uint handle, libTucson.Errors.StreamError error)
@@ -588,8 +584,7 @@ namespace Dranetia.Phoenix.UI.Tucson.Core
                 // timestamp.
                 if (info != null)
                 {
-                    StreamTime timestamp = new StreamTime(info.VideoId, timeInMs);
-                    TimestampProvider.Push(timestamp);
+                    TimestampProvider.Push(new StreamTime(info.VideoId, timeInMs));
                 }
                 else if (ExportDecoder?.OwnsHandle(handle) == true)
                 {

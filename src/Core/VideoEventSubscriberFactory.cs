@@ -69,8 +69,7 @@ namespace Dranetia.Phoenix.UI.Tucson.Core
                 return;
             }
 
-            AudioEventHandler audioHandler = new AudioEventHandler(audioDecoder, logger, Clock, Scheduler);
-            subscriber.AudioEventHandler = audioHandler;
+            subscriber.AudioEventHandler = new AudioEventHandler(audioDecoder, logger, Clock, Scheduler);
         }
 
         public void Dispose()

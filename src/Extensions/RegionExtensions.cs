@@ -39,11 +39,7 @@ namespace Dranetia.Phoenix.UI.Tucson.Extensions
         public static Int32Rect ConvertToInt32Rect(this Region region)
         {
             // The casts truncate toward zero, so 10.9 becomes 10 and -0.5 becomes 0.
-            var x = (int)region.X;
-            var y = (int)region.Y;
-            var width = (int)region.Width;
-            var height = (int)region.Height;
-            return new Int32Rect(x, y, width, height);
+            return new Int32Rect((int)region.X, (int)region.Y, (int)region.Width, (int)region.Height);
         }
     }
 }

@@ -77,11 +77,7 @@ namespace Dranetia.Phoenix.UI.Tucson.Extensions
         {
             // The play state takes milliseconds since the epoch, so anchor and start time are both
             // converted before building it.
-            var anchor = playParameter.Anchor.ToMillisSinceEpoch();
-            var timestamp = playParameter.Initiated.ToMillisSinceEpoch();
-            var speed = playParameter.Speed;
-
-            return new PlayState(anchor, timestamp, speed);
+            return new PlayState(playParameter.Anchor.ToMillisSinceEpoch(), playParameter.Initiated.ToMillisSinceEpoch(), playParameter.Speed);
         }
     }
 }

@@ -24,9 +24,7 @@ namespace Dranetia.Phoenix.UI.Tucson.Extensions
         /// <returns>True if live. False if not.</returns>
         public static bool IsLive(this ITucsonController controller)
         {
-            var playParameter = controller.PlaybackController.LastRequestedPlayParameter;
-
-            return playParameter.IsLive();
+            return controller.PlaybackController.LastRequestedPlayParameter.IsLive();
         }
     }
 }

@@ -163,7 +163,6 @@ namespace Dranetia.Phoenix.UI.Tucson.Core.Update
                         // Drops the four-character extension, so for example "fw_1.2.3-4.tgz" uses
                         // the folder "fw_1.2.3-4".
                         string folder = fInfo.FileName.Remove(fInfo.FileName.Length - 4);
-                        string absoluteFileName = fInfo.FileName;
                         FtpWebRequest ftpClient;
 
                         if (!firmwareFolderCreated)
@@ -191,7 +190,7 @@ namespace Dranetia.Phoenix.UI.Tucson.Core.Update
                             }
                         }
 
-                        Uri uri = new Uri(string.Format("ftp://{0}/{1}/{2}", decoder.MonitorConfig.IPAddress.ToString(), folder, absoluteFileName));
+                        Uri uri = new Uri(string.Format("ftp://{0}/{1}/{2}", decoder.MonitorConfig.IPAddress.ToString(), folder, fInfo.FileName));
                         ftpClient = WebRequest.Create(uri) as FtpWebRequest;
                         ftpClient.Method = "STOR";
                         ftpClient.EnableSsl = decoder.UsesFtps;
