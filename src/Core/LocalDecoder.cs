@@ -239,7 +239,7 @@ namespace Dranetia.Phoenix.UI.Tucson.Core
       /// </summary>
       protected override Duration GetSystemTimeOffset()
       {
-         return Duration.FromSeconds(0);
+         return Duration.Zero;
       }
    }
 }

@@ -49,7 +49,7 @@ namespace Dranetia.Phoenix.UI.Tucson.Extensions
         {
             // Used as is when the visual has no presentation source, for example before it is
             // shown.
-            var currentDpi = 96.0; //(96 is the DPI for the prime monitor and is the default for all apps before Windows 10.)
+            var currentDpi = MonitorDpi.DefaultWindowsDpi; // The DPI for the prime monitor and the default for all apps before Windows 10.
 
             var sourceProvider = PresentationSource.FromVisual(visual);
 

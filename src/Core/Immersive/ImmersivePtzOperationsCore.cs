@@ -408,7 +408,7 @@ namespace Dranetia.Phoenix.UI.Tucson.Core.Immersive
                 throw new ArgumentOutOfRangeException(nameof(vz), vz, $"{nameof(vz)} must be between -1.0 and 1.0");
         }
 
-        private void ValidatePercentages(double xPercent, double yPercent, double zPercent = 0.0f)
+        private void ValidatePercentages(double xPercent, double yPercent, double zPercent = 0.0)
         {
             if (xPercent > 1 || xPercent < 0)
                 throw new ArgumentOutOfRangeException(nameof(xPercent), xPercent, $"{nameof(xPercent)} must be between 0.0 and 1.0");
