@@ -6,6 +6,7 @@ using System.Threading.Tasks;
 using Dranetia.Phoenix.UI.Tucson.Core;
 using Dranetia.Phoenix.UI.Tucson.Core.Messages;
 using Dranetia.Phoenix.UI.Tucson.Core.Recovery;
+using Dranetia.Phoenix.UI.Tucson.Properties;
 using libTucson.StreamSettings;
 using libTucson.utils;
 using Xunit;
@@ -69,7 +70,7 @@ namespace Dranetia.Phoenix.UI.Tucson.Tests
             await local.VideoStepFrameForward(2);
             var (playingHandle, pausedHandle) = (playing.Handle, paused.Handle);
             uint unknown;
-            using (var other = new OtherStation("127.0.0.1", 5000))
+            using (var other = new OtherStation("127.0.0.1", Settings.Default.SysPort))
             {
                 unknown = other.Connection.videoAdd(new FileStreamSettings("file:///other", 0, new System.Windows.Int32Rect(0, 0, 10, 10),
                     new global::Common.PlayState(0, 0, 1), new PipelineTemplateDefault("default"), false, false, false, false)).NewProcessHandle.Value;

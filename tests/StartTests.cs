@@ -133,7 +133,7 @@ namespace Dranetia.Phoenix.UI.Tucson.Tests
         public async Task LocalDecoderConnection_DeletesStrayAudio_AndRestoresKnownAudioAfterAReboot()
         {
             Host("");
-            using (var other = new OtherStation("127.0.0.1", 5001))
+            using (var other = new OtherStation("127.0.0.1", Settings.Default.SysPort))
             {
                 other.Connection.audioAdd("rtsp://stray/audio", new global::Common.PlayState(0, 0, 1), false);
 
